@@ -1,0 +1,110 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using AlsaLix.NetWork.BaiduNetDisk;
+using AlsaLix.Tools;
+
+namespace AlsaLix.NetWork.Server.Handles
+{
+    internal class VideoProxy : IHandle
+    {
+        public string Method => "videoproxy";
+        public string[] PostKeys { get; }
+
+        public static VideoProxy Proxy { get; } = new VideoProxy();
+
+        private List<IVideoProxy> _proxys = new List<IVideoProxy>();
+        // 本地视频播放
+        private VideoProxy()
+        {
+            
+        }
+
+        public void Handle(HttpListenerContext ctx, PostParameter post)
+        {
+            var proxy = _proxys.FirstOrDefault(v => v.Key == ctx.Request.QueryString["key"]);
+            if (proxy == null)
+            {
+                ContextTools.Close(ctx, "error", 200, "application/json");
+                return;
+            }
+
+            new Thread(() =>
+            {
+                proxy.Handle(ctx);
+            }) { IsBackground = true }.Start();
+        }
+
+        public void AddProxy(IVideoProxy proxy)
+        {
+            if (_proxys.All(v => v.Key != proxy.Key)) _proxys.Add(proxy);
+        }
+    }
+
+    class HttpVideoProxy : IVideoProxy
+    {
+        public string VideoUrl { get; set; }
+        public string UserAgent { get; set; } = "Mozilla/5.0 (Windows NT 10.0; WOW64; Trident/7.0; rv:11.0) like Gecko";
+        public string Key { get; set; }
+        public void Handle(HttpListenerContext ctx)
+        {
+            try
+            {
+                var req = WebRequest.CreateHttp(VideoUrl);
+                req.UserAgent = UserAgent;
+                req.Timeout = 8000;
+                req.ReadWriteTimeout = 8000;
+
+                ctx.Response.StatusCode = 200;
+
+                long start = 0, end = 0;
+                if (ctx.Request.Headers.AllKeys.Any(v => v.EqualsIgnoreCase("Range")))
+                {
+                    var t = ctx.Request.Headers.Get("Range").Split('=').Last();
+                    start = long.Parse(t.Split('-').First());
+                    var _end = t.Split('-').Last();
+
+                    LogHelper.Info(t);
+
+                    if (string.IsNullOrEmpty(_end))
+                        req.AddRange(start);
+                    else
+                    {
+                        req.AddRange(start, long.Parse(_end));
+                        end = long.Parse(_end);
+                    }
+
+                    ctx.Response.StatusCode = 206;
+                }
+
+                var resp = (HttpWebResponse)req.GetResponse();
+                using (var stream = resp.GetResponseStream())
+                {
+                    if (end == 0) end = resp.ContentLength;
+                    ctx.Response.ContentType = resp.ContentType;
+                    if (start != 0) ctx.Response.ContentLength64 = end - start;
+                    else ctx.Response.ContentLength64 = resp.ContentLength;
+                    ctx.Response.Headers.Add("Content-Range", resp.Headers.Get("Content-Range"));
+                    ctx.Response.Headers.Add("Accept-Ranges", "bytes");
+
+                    var sw = ctx.Response.OutputStream;
+                    var datas = new byte[1024];
+                    var b = stream.Read(datas, 0, datas.Length);
+                    while (b > 0)
+                    {
+                        sw.Write(datas, 0, b);
+                        sw.Flush();
+                        b = stream.Read(datas, 0, datas.Length);
+                    }
+                    sw.Close();
+                }
+                ctx.Response.Close();
+            }
+            catch (System.Exception e)
+            {
+                LogHelper.Error("Http video proxy error", e);
+            }
+        }
+    }
+}
