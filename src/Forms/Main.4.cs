@@ -1,21 +1,15 @@
 #region
 
-using AlsaLix.Forms.AboutTP.Local;
 using AlsaLix.Forms.Cloud;
-using AlsaLix.Forms.MainPage;
-using AlsaLix.Forms.Search;
 using AlsaLix.Forms.Tools;
 using AlsaLix.NetWork;
 using AlsaLix.NetWork.BaiduNetDisk;
 using AlsaLix.NetWork.Cloud;
-using AlsaLix.NetWork.Cloud.CloudGame;
 using AlsaLix.NetWork.DownloadCore;
-using AlsaLix.NetWork.NewPasswordTools;
 using AlsaLix.NetWork.OneDrive;
 using AlsaLix.NetWork.Square;
 using AlsaLix.NetWork.UploadCore;
-using AlsaLix.Secure;
-using AlsaLix.Storage.Config;
+using static AlsaLix.Storage.Config;
 using AlsaLix.Tools;
 using AlsaLix.Tools.Comparers;
 using Microsoft.Win32;
@@ -29,7 +23,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using ControlBox = AlsaLix.Forms.MainPage.ControlBox;
 using Timer = System.Threading.Timer;
 
 #endregion

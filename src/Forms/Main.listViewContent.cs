@@ -1,7 +1,6 @@
 using AlsaLix.NetWork.BaiduNetDisk;
 using AlsaLix.NetWork.Cloud;
 using AlsaLix.NetWork.DownloadCore;
-using AlsaLix.NetWork.NewPasswordTools;
 using AlsaLix.NetWork.OneDrive;
 using AlsaLix.NetWork.Square;
 using AlsaLix.Tools;

@@ -10,6 +10,8 @@ namespace AlsaLix.NetWork
 {
     internal class PancApi
     {
+        private const string LinkPancSearch = "http://api.filesquare.example/pancSearch?text={0}&page={1}";
+
         private static HttpClient _client;
 
         public static async Task<List<PancItem>> Search(string text, int page = 0)
