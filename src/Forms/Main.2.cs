@@ -131,6 +131,11 @@ namespace AlsaLix.Forms
             new SelectUser().ShowDialog();
         }
 
+        private void OneDriveSelectUserButton_Click(object sender, EventArgs e)
+        {
+            new OneDriveUserSelector().ShowDialog();
+        }
+
         private async void FileExplorer_MouseDoubleClick(object sender, MouseEventArgs e)
         {
             if (FileExplorer.SelectedIndices.Count == 0)

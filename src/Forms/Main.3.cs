@@ -533,5 +533,21 @@ namespace AlsaLix.Forms
             var cloudDownload = new CloudDownload(GetCloudSelectedFiles());
             cloudDownload.ShowDialog();
         }
+
+        private void 下载ToolStripMenuItem3_Click(object sender, EventArgs e)
+        {
+            new OneDriveDownload(GetOneDriveSelectedFiles()).ShowDialog();
+        }
+
+        private async void 删除ToolStripMenuItem4_Click(object sender, EventArgs e)
+        {
+            _cmd.ShowOpaqueLayer(MainPanel, 128, true);
+            foreach (var i in GetOneDriveSelectedFiles())
+            {
+                await i.Delete();
+            }
+            RefreshItemToGui(_oneDrivePath == null ? await MainOneDriveUser.GetRootFiles() : await _oneDrivePath.GetChildrenAsync());
+            _cmd.HideOpaqueLayer();
+        }
     }
 }

@@ -6,9 +6,11 @@ using AlsaLix.NetWork;
 using AlsaLix.NetWork.BaiduNetDisk;
 using AlsaLix.NetWork.Cloud;
 using AlsaLix.NetWork.DownloadCore;
+using AlsaLix.NetWork.Offline;
 using AlsaLix.NetWork.OneDrive;
 using AlsaLix.NetWork.Square;
 using AlsaLix.NetWork.UploadCore;
+using AlsaLix.NetWork.UploadCore.OneDriveUploadCore;
 using static AlsaLix.Storage.Config;
 using AlsaLix.Tools;
 using AlsaLix.Tools.Comparers;
@@ -116,6 +118,23 @@ namespace AlsaLix.Forms
                 return;
             }
             new CloudUploadForm(MainUser, dialog.FileNames, CloudPathComboBox.Text).ShowDialog();
+        }
+
+        private void toolStripMenuItem1_Click(object sender, EventArgs e)
+        {
+            var dialog = new OpenFileDialog
+            {
+                Title = "请选择文件",
+                Multiselect = true
+            };
+            if (dialog.ShowDialog() != DialogResult.OK)
+            {
+                return;
+            }
+            foreach (var file in dialog.FileNames)
+            {
+                UploadTaskManager.Manager.AddTask(new OneDriveUpload(MainOneDriveUser, file, OneDrivePathComboBox.Text));
+            }
         }
 
         private void 上传ToolStripMenuItem_Click(object sender, EventArgs e)
@@ -636,6 +655,11 @@ namespace AlsaLix.Forms
             打开主界面ToolStripMenuItem_Click(sender, e);
         }
 
+        private void NotifyIcon_BalloonTipClicked(object sender, EventArgs e)
+        {
+            Process.Start(_shareUrl);
+        }
+
         private void FileExplorer_ColumnClick(object sender, ColumnClickEventArgs e)
         {
             var listView = (ListView) sender;
@@ -680,6 +704,27 @@ namespace AlsaLix.Forms
             // Refresh always restarts the square at page 0, with 100 entries per page.
             _squarePage = 0;
             RefreshItemToGui(await SquareApi.ListFile(100, _squarePage));
+        }
+
+        private async void SquareNextPageButton_Click(object sender, EventArgs e)
+        {
+            _cmd.ShowOpaqueLayer(MainPanel, 128, true);
+            _squarePage++;
+            RefreshItemToGui(await SquareApi.ListFile(100, _squarePage));
+            _cmd.HideOpaqueLayer();
+        }
+
+        private async void SquareBackPageButton_Click(object sender, EventArgs e)
+        {
+            if (_squarePage == 0)
+            {
+                MessageBox.Show("已经是最前一页了");
+                return;
+            }
+            _cmd.ShowOpaqueLayer(MainPanel, 128, true);
+            _squarePage--;
+            RefreshItemToGui(await SquareApi.ListFile(100, _squarePage));
+            _cmd.HideOpaqueLayer();
         }
 
         private async void SquareSearchButton_Click(object sender, EventArgs e)
@@ -756,6 +801,53 @@ namespace AlsaLix.Forms
             }
             DownloadTaskManager.Manager.AutoManager = true;
             _cmd.HideOpaqueLayer();
+        }
+
+        private async void 评论ToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            var input = new InputForm("请输入评论", "提示", string.Empty);
+            input.ShowDialog();
+            if (string.IsNullOrEmpty(input.Input) || input.Input.Length > 1024)
+            {
+                MessageBox.Show("评论非法");
+                return;
+            }
+            var err = await GetSelectedSquareFiles().First().Comment(input.Input);
+            MessageBox.Show("评论" + (string.IsNullOrEmpty(err) ? "成功" : "失败: " + err));
+            RefreshItemToGui(await SquareApi.ListFile(100, _squarePage));
+        }
+
+        private async void OfflineUpdateButton_Click(object sender, EventArgs e)
+        {
+            _cmd.ShowOpaqueLayer(MainPanel, 128, true);
+            RefreshItemToGui(await OfflineApi.GetOfflineTaskInfo());
+            _cmd.HideOpaqueLayer();
+        }
+
+        private async void CreateOfflineTaskButton_Click(object sender, EventArgs e)
+        {
+            var input = new InputForm("请输入下载链接", "新建离线任务", string.Empty);
+            input.ShowDialog();
+            if (string.IsNullOrEmpty(input.Input))
+            {
+                return;
+            }
+            var err = await OfflineApi.CreateTask(input.Input);
+            MessageBox.Show("创建" + (string.IsNullOrEmpty(err) ? "成功" : "失败: " + err));
+            RefreshItemToGui(await OfflineApi.GetOfflineTaskInfo());
+        }
+
+        private async void OfflineUserKeyButton_Click(object sender, EventArgs e)
+        {
+            var input = new InputForm("请输入密钥", "使用密钥", string.Empty);
+            input.ShowDialog();
+            if (string.IsNullOrEmpty(input.Input))
+            {
+                return;
+            }
+            var err = await OfflineApi.UseKey(input.Input);
+            MessageBox.Show("使用" + (string.IsNullOrEmpty(err) ? "成功" : "失败: " + err));
+            RefreshItemToGui(await OfflineApi.GetOfflineTaskInfo());
         }
 
         private void SquareMenu_Opening(object sender, CancelEventArgs e)

@@ -402,6 +402,7 @@ namespace AlsaLix.Forms
                     if (DefaultConfig.RedirectBaiduyunguanjia && Program.Windows)
                     {
                         server.AddHandle(new GuanjiaHandle());
+                        server.AddHandle(new Crossdomain());
                         // The existence check uses the current directory, and Process.Start
                         // resolves the bare name from the process's working context. Both refer to
                         // the same place only while the working directory is the program folder.
@@ -417,7 +418,10 @@ namespace AlsaLix.Forms
 
                     //百度外链监听
                     if (DefaultConfig.WebDownload)
+                    {
                         server.AddHandle(new BaiduShareDownload());
+                        server.AddHandle(VideoProxy.Proxy);
+                    }
                 }
                 else
                 {
