@@ -3,6 +3,7 @@ using System.Net;
 using System.Text;
 using AlsaLix.NetWork;
 using AlsaLix.NetWork.Server;
+using AlsaLix.NetWork.Server.Handles;
 using AlsaLix.NetWork.Server.Handles.Guanjia;
 using AlsaLix.Tools;
 using ICSharpCode.SharpZipLib.Zip;
@@ -28,13 +29,15 @@ namespace AlsaLix.Tests
             server.Listen();
             server.AddHandle(new Crossdomain());
             server.AddHandle(new EchoHandle());
+            server.AddHandle(VideoProxy.Proxy);
             return server;
         }
 
-        internal static string Request(string url, string post = null, string range = null)
+        internal static string Request(string url, string post = null, long from = -1, long to = -1)
         {
             var req = WebRequest.CreateHttp(url);
-            if (range != null) req.Headers[HttpRequestHeader.Range] = range;
+            if (to >= 0) req.AddRange(from, to);
+            else if (from >= 0) req.AddRange(from);
             if (post != null)
             {
                 req.Method = "POST";
@@ -52,6 +55,18 @@ namespace AlsaLix.Tests
             Assert.Equal("hello 四酱", Request("http://localhost:19384/echo?x=1", "name=%E5%9B%9B%E9%85%B1"));
             Assert.Equal("error", Request("http://localhost:19384/echo?x=1"));
             Assert.Equal("error", Request("http://localhost:19384/echo?x=1", "other=1"));
+        }
+
+        [Fact]
+        public void VideoProxyAnswersRangesOfItsVideo()
+        {
+            const string content = "Welcome to the cloud of the demo account.\n";
+            var md5 = FileTools.GetMd5Hash(Encoding.UTF8.GetBytes(content)).Result;
+            VideoProxy.Proxy.AddProxy(new HttpVideoProxy {Key = "k1", VideoUrl = "http://api.filesquare.example/file/" + md5});
+            Assert.Equal(content, Request("http://localhost:19384/videoproxy?key=k1"));
+            Assert.Equal(content.Substring(3, 5), Request("http://localhost:19384/videoproxy?key=k1", null, 3, 7));
+            Assert.Equal(content.Substring(8), Request("http://localhost:19384/videoproxy?key=k1", null, 8));
+            Assert.Equal("error", Request("http://localhost:19384/videoproxy?key=none"));
         }
 
         [Fact]

@@ -83,8 +83,7 @@ namespace AlsaLix.NetWork.Server.Handles
                 {
                     if (end == 0) end = resp.ContentLength;
                     ctx.Response.ContentType = resp.ContentType;
-                    if (start != 0) ctx.Response.ContentLength64 = end - start;
-                    else ctx.Response.ContentLength64 = resp.ContentLength;
+                    ctx.Response.ContentLength64 = resp.ContentLength;
                     ctx.Response.Headers.Add("Content-Range", resp.Headers.Get("Content-Range"));
                     ctx.Response.Headers.Add("Accept-Ranges", "bytes");
 
