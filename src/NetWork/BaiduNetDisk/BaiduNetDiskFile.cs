@@ -1,4 +1,7 @@
+using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
+using AlsaLix.Tools;
 using Newtonsoft.Json;
 
 namespace AlsaLix.NetWork.BaiduNetDisk
@@ -38,6 +41,25 @@ namespace AlsaLix.NetWork.BaiduNetDisk
 
         [JsonIgnore]
         public string Suffix => FileName.Split('.').Last();
+
+        [JsonIgnore]
+        public BaiduNetDiskUser User { get; set; }
+
+        public Task<List<BaiduNetDiskFile>> GetChildrenAsync() => User.GetFiles(Path);
+
+        /// <summary>
+        /// 上一级文件夹, 根目录 "/" 没有
+        /// </summary>
+        public BaiduNetDiskFile GetSuperFile()
+        {
+            if (Path == "/") return null;
+            var path = Path.GetSuperPath();
+            return new BaiduNetDiskFile {FileName = path.Split('/').Last(), Path = path, Dir = true, User = User};
+        }
+
+        public Task Delete() => User.Delete(Path);
+
+        public Task CreateFolder(string name) => User.CreateFolder(Path.TrimEnd('/') + "/" + name);
 
         public override string ToString() => JsonConvert.SerializeObject(this);
     }
