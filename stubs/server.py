@@ -4,7 +4,7 @@
 # Usage: python3 stubs/server.py PORT DATA_DIR
 import base64, hashlib, io, json, os, re, secrets, sys, threading, time, traceback, urllib.request, zipfile
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
-from urllib.parse import urlsplit, parse_qs, unquote, quote
+from urllib.parse import urlsplit, parse_qs, unquote
 
 DATA = sys.argv[2] if len(sys.argv) > 2 else 'data'
 SVC = 'http://api.filesquare.example'
@@ -393,7 +393,7 @@ def route(method, url, h, body):
     q = {k: v[0] for k, v in parse_qs(u.query, keep_blank_values=True).items()}
     f = {}
     if method == 'POST' and 'urlencoded' in (h.get('Content-Type') or ''):
-        f = {k: v[0] for k, v in parse_qs(body.decode(), keep_blank_values=True).items()}
+        f = {k: v[0] for k, v in parse_qs(body.decode('utf-8', 'replace'), keep_blank_values=True).items()}
     with LOCK:
         args = (u.hostname, u.path, q, f, h, method, body) if fn is baidu else (u.path, q, f, h, method, body)
         ret = fn(*args)
