@@ -53,9 +53,8 @@ namespace AlsaLix.Forms
                         listViewItem.SubItems.Add(i.Value.DownloadSpeed.GetSizeMb() < 1
                             ? i.Value.DownloadSpeed / 1024 + "K/s"
                             : i.Value.DownloadSpeed.GetSizeMb() + "M/s");
-                        // Percentage is progress divided by ContentLength times 100. If both are
-                        // integers the division truncates, so the figure reads 0% until done, e.g.
-                        // 500/1000*100 = 0. Completed tasks are forced to 100% to avoid that.
+                        // Percentage is the bytes done (a float, so nothing truncates) divided by
+                        // ContentLength times 100. Completed tasks show 100%.
                         listViewItem.SubItems.Add(i.Value.DownloadState == DownloadStateEnum.Completed
                             ? "100%"
                             : i.Value.DownloadPercentage / i.Value.Info.ContentLength * 100 + "%");

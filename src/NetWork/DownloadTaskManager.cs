@@ -309,10 +309,10 @@ namespace AlsaLix.NetWork
                 }));
             // A negative errno means no verdict; zero or above is cast directly to the file state.
             if (req.Value<int>("errno") < 0) return FileStateEnum.Unknown;
+            Config.DefaultConfig.DownloadList.RemoveAll(v => v.FilePath == sender.DownloadPath);
             // The task now points at the unpacked output so that later lookups and removals use
             // the new path.
             TaskList[GetTaskIdByPath(sender.DownloadPath)].DownloadPath = outPath;
-            Config.DefaultConfig.DownloadList.RemoveAll(v => v.FilePath == sender.DownloadPath);
             Config.DefaultConfig.DownloadList.Add(new DownloadItem
             {
                 FilePath = outPath,
