@@ -94,7 +94,7 @@ namespace AlsaLix.NetWork.DownloadCore
                 ContentLength = length,
                 ThreadNum = threadNum,
                 Cookies = cookies?.ToString(),
-                Data = data ?? new Dictionary<string, string>(),
+                Data = data,
                 Blocks = blocks
             };
         }
