@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using AlsaLix.NetWork.DownloadCore;
+using AlsaLix.NetWork.UploadCore;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace AlsaLix.Storage
 {
@@ -51,6 +53,9 @@ namespace AlsaLix.Storage
 
         public bool ListenClipboard { get; set; } = true;
 
+        /// <summary> 上传任务, 顺序即上传管理器的任务号 </summary>
+        public List<UploadItem> UploadList { get; set; } = new List<UploadItem>();
+
         private static Config Load()
         {
             var config = File.Exists(ConfigPath)
@@ -75,5 +80,15 @@ namespace AlsaLix.Storage
         public string FilePath { get; set; }
 
         public FileStateEnum FileState { get; set; }
+    }
+
+    internal class UploadItem
+    {
+        /// <summary> IUpload.Type, 决定 Info 的类型 </summary>
+        public string Type { get; set; }
+
+        public UploadStateEnum State { get; set; }
+
+        public JObject Info { get; set; }
     }
 }

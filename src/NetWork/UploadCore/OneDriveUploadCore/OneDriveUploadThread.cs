@@ -55,7 +55,7 @@ namespace AlsaLix.NetWork.UploadCore.OneDriveUploadCore
                     }
 
                     _request.ContentLength = buffer.Length;
-                    var to = Block.To == Info.FileSize ? Info.FileSize - 1 : Block.To;
+                    var to = Block.To - 1;
                     _request.Headers.Add("Content-Range", $"bytes {Block.From}-{to}/{Info.FileSize}");
                     _request.Method = "PUT";
 

@@ -1,0 +1,137 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using AlsaLix.NetWork.OneDrive;
+using AlsaLix.Tools;
+
+namespace AlsaLix.NetWork.UploadCore.OneDriveUploadCore
+{
+    /// <summary>
+    /// OneDrive 上传: 按序逐块 (5 MB) PUT 到服务开出的上传会话
+    /// </summary>
+    internal class OneDriveUpload : IUpload
+    {
+        private const long BlockSize = 5 * 1024 * 1024;
+
+        public OneDriveUploadInfo Info { get; }
+
+        private OneDriveUploadThread _thread;
+
+        private UploadStateEnum _state;
+
+        private DateTime _speedTime = DateTime.Now;
+
+        private float _speedDone;
+
+        private long _speed;
+
+        /// <param name="oneDrivePath">目标文件夹, 文件名不变</param>
+        public OneDriveUpload(OneDriveUser user, string filePath, string oneDrivePath)
+        {
+            Info = new OneDriveUploadInfo
+            {
+                FilePath = filePath,
+                FileSize = new FileInfo(filePath).Length,
+                UploadUrl = Task.Run(() => user.CreateUploadSession(oneDrivePath.TrimEnd('/') + "/" + Path.GetFileName(filePath))).Result
+            };
+            if (Info.UploadUrl == null) _state = UploadStateEnum.Faulted;
+        }
+
+        /// <summary>
+        /// 由设置中保存的信息恢复
+        /// </summary>
+        internal OneDriveUpload(OneDriveUploadInfo info, UploadStateEnum state)
+        {
+            Info = info;
+            _state = state;
+        }
+
+        public string FilePath => Info.FilePath;
+
+        public UploadStateEnum State
+        {
+            get { return _state; }
+            private set
+            {
+                _state = value;
+                UploadStateChangedEvent?.Invoke(this, value);
+            }
+        }
+
+        public string Type => "OneDrive";
+
+        public int ThreadNum { get; set; } = 1;
+
+        /// <summary>
+        /// 约每秒按已传字节数更新一次
+        /// </summary>
+        public long UploadSpeed
+        {
+            get
+            {
+                var now = DateTime.Now;
+                if ((now - _speedTime).TotalSeconds >= 1)
+                {
+                    _speed = (long) ((UploadPercentage - _speedDone) / (now - _speedTime).TotalSeconds);
+                    _speedTime = now;
+                    _speedDone = UploadPercentage;
+                }
+                return _speed;
+            }
+        }
+
+        public float UploadPercentage => Info.UploadedLength;
+
+        public Cookies UserCookies { get; set; }
+
+        public string Domain { get; set; }
+
+        public string UserAgent { get; set; }
+
+        public long FileSize => Info.FileSize;
+
+        public event UploadEventDelegate.UploadStateChanged UploadStateChangedEvent;
+
+        public void Start()
+        {
+            if (State == UploadStateEnum.Uploading || State == UploadStateEnum.Completed || Info.UploadUrl == null) return;
+            State = UploadStateEnum.Uploading;
+            NextBlock();
+        }
+
+        private void NextBlock()
+        {
+            _thread = new OneDriveUploadThread(Info, new OneDriveUploadBlock
+            {
+                From = Info.UploadedLength,
+                To = Math.Min(Info.UploadedLength + BlockSize, Info.FileSize)
+            });
+            _thread.ThreadCompletedEvent += Thread_ThreadCompletedEvent;
+        }
+
+        private void Thread_ThreadCompletedEvent(OneDriveUploadThread thread)
+        {
+            lock (Info)
+            {
+                if (State != UploadStateEnum.Uploading) return;
+                if (Info.UploadedLength < Info.FileSize) NextBlock();
+                else State = UploadStateEnum.Completed;
+            }
+        }
+
+        public void Save()
+        {
+            UploadTaskManager.Manager.Save(this, Info);
+        }
+
+        public void Stop()
+        {
+            lock (Info)
+            {
+                if (State != UploadStateEnum.Uploading && State != UploadStateEnum.Waiting) return;
+                _thread?.Stop();
+                State = UploadStateEnum.Paused;
+            }
+        }
+    }
+}
