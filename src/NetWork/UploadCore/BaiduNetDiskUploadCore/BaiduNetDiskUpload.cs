@@ -160,7 +160,8 @@ namespace AlsaLix.NetWork.UploadCore.BaiduNetDiskUploadCore
         {
             lock (_threads)
             {
-                _threads.Remove(thread);
+                // 已停止的线程不在表里
+                if (!_threads.Remove(thread)) return;
                 if (!thread.Block.Completed)
                 {
                     Halt(UploadStateEnum.Faulted);
