@@ -10,7 +10,7 @@ using AlsaLix.Tools;
 namespace AlsaLix.Forms.Cloud
 {
     /// <summary>
-    /// 上传到四酱云: 文件先经上传引擎传到百度网盘, 完成后按 md5 存入四酱云的文件夹
+    /// 上传到四酱云: 文件先经上传引擎传到百度网盘的根目录, 完成后按 md5 存入四酱云的文件夹
     /// </summary>
     internal class CloudUploadForm : Form
     {
