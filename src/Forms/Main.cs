@@ -17,6 +17,7 @@ using AlsaLix.NetWork.Server;
 using AlsaLix.NetWork.Server.Handles;
 using AlsaLix.NetWork.Server.Handles.Guanjia;
 using AlsaLix.NetWork.Square;
+using AlsaLix.NetWork.UploadCore;
 using static AlsaLix.Storage.Config;
 using AlsaLix.Tools;
 using AlsaLix.Tools.Comparers;
