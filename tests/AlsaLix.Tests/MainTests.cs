@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using AlsaLix.Forms;
 using AlsaLix.NetWork;
@@ -12,6 +13,11 @@ namespace AlsaLix.Tests
 
         private static ListView List(string name) => Ui.Field<ListView>(Form, name);
 
+        /// <summary>
+        /// Brings a tab to the front, as a click on it would.
+        /// </summary>
+        private static void Tab(string page) => Ui.Field<TabControl>(Form, "TabList").SelectedTab = Ui.Field<TabPage>(Form, page);
+
         private static void Open(string list, string text, string handler)
         {
             Ui.Select(List(list), text);
@@ -23,7 +29,7 @@ namespace AlsaLix.Tests
         /// </summary>
         private static void Loaded()
         {
-            if (Program.User == null) Program.User = User.Login("demo", "demo123").Result;
+            if (Program.User == null) Program.User = Task.Run(() => User.Login("demo", "demo123")).Result;
             if (Form.Visible) return;
             Form.Show();
             Ui.Until(() => Form.MainUser != null && List("SquareListView").Items.Count > 0 && List("CloudOfflineDownloadTaskListView").Parent.Controls.Cast<Control>().Any(v => v.Text.StartsWith("剩余配额")), 60);
@@ -49,6 +55,7 @@ namespace AlsaLix.Tests
             Ui.Run(() =>
             {
                 Loaded();
+                Tab("BaiduDisk");
                 var files = List("FileExplorer");
                 Open("FileExplorer", "docs", "FileExplorer_MouseDoubleClick");
                 Ui.Until(() => Ui.Texts(files).SequenceEqual(new[] {"readme.txt"}));
@@ -57,7 +64,7 @@ namespace AlsaLix.Tests
                 Ui.Until(() => Ui.Texts(files).Contains("docs"));
                 Assert.Equal("/", Ui.Field<ComboBox>(Form, "PathComboBox").Text);
 
-                Form.MainUser.CreateFolderToRoot("made-elsewhere").Wait();
+                Task.Run(() => Form.MainUser.CreateFolderToRoot("made-elsewhere")).Wait();
                 Ui.Call(Form, "UpdateFileListButton_Click");
                 Ui.Until(() => Ui.Texts(files).Contains("made-elsewhere"));
 
@@ -76,6 +83,7 @@ namespace AlsaLix.Tests
             Ui.Run(() =>
             {
                 Loaded();
+                Tab("CloudTab");
                 var files = List("CloudFileExplorer");
                 Ui.Select(files, "welcome.txt");
                 Ui.Call(Form, "复制ToolStripMenuItem1_Click");
@@ -97,6 +105,7 @@ namespace AlsaLix.Tests
             Ui.Run(() =>
             {
                 Loaded();
+                Tab("Search");
                 var search = List("SearchListView");
                 Ui.Field<TextBox>(Form, "SearchTextbox").Text = "txt";
                 Ui.Call(Form, "SearchButton_Click");
@@ -106,6 +115,7 @@ namespace AlsaLix.Tests
                 Ui.Call(Form, "SearchPreviousPageButton_Click");
                 Ui.Until(() => search.Items.Count > 0);
 
+                Tab("FileSquare");
                 var square = List("SquareListView");
                 Ui.Call(Form, "SquareNextPageButton_Click");
                 Ui.Until(() => square.Items.Count == 0);

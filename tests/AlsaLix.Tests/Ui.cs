@@ -89,7 +89,7 @@ namespace AlsaLix.Tests
             var end = DateTime.Now.AddSeconds(seconds);
             while (!condition())
             {
-                if (DateTime.Now > end) throw new TimeoutException("condition not met");
+                if (DateTime.Now > end) throw new TimeoutException("condition not met; dialogs: " + string.Join(" | ", Messages));
                 Application.DoEvents();
                 Thread.Sleep(20);
             }
