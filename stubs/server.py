@@ -82,7 +82,8 @@ def seed():
     with open(os.path.join(os.path.dirname(os.path.abspath(__file__)), 'seed', 'seed.json')) as f: s = json.load(f)
     S.update(next=100, signs={}, uploads={}, sessions={}, accounts={}, baidu={}, onedrive={}, square=[], shares=s['shares'])
     for n, a in s['accounts'].items():
-        S['accounts'][n] = dict(a, tokens=[], cloud={}, shares=[], offline=[])
+        S['accounts'][n] = dict(a, tokens=[], cloud={}, offline=a.get('offline', []),
+                               shares=[dict(v, link=SVC + '/s/' + v['shareId']) for v in a.get('shares', [])])
         for p, c in a['cloud'].items(): put(S['accounts'][n]['cloud'], p, content(c))
     for kind in ('baidu', 'onedrive'):
         for n, u in s[kind].items():
