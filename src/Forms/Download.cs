@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using AlsaLix.NetWork.BaiduNetDisk;
@@ -22,7 +21,7 @@ namespace AlsaLix.Forms
         {
             var failed = 0;
             // 逐个获取链接: 不同文件夹中可能有同名文件, 而链接按文件名返回
-            foreach (var pair in await GetPathAndFile(_files, path))
+            foreach (var pair in await GetPathAndFile(_files, path, v => v.FileName, v => v.Dir, v => v.GetChildrenAsync()))
             {
                 var links = await Main.MainForm.MainUser.FileLinks(new List<BaiduNetDiskFile> { pair.Value });
                 if (links == null || links.Count == 0)
@@ -45,33 +44,6 @@ namespace AlsaLix.Forms
                 ["From"] = "BaiduNetDisk",
                 ["NetDiskFile"] = file.ToString()
             });
-        }
-
-        /// <summary>
-        /// 本地路径 -> 文件, 文件夹递归展开并保留相对的文件夹
-        /// </summary>
-        private static async Task<Dictionary<string, BaiduNetDiskFile>> GetPathAndFile(List<BaiduNetDiskFile> files, string path)
-        {
-            var ret = new Dictionary<string, BaiduNetDiskFile>();
-            Directory.CreateDirectory(path);
-            foreach (var file in files)
-            {
-                var name = Path.GetFileName(file.FileName);
-                if (string.IsNullOrEmpty(name) || name == "." || name == "..")
-                {
-                    continue;
-                }
-                if (!file.Dir)
-                {
-                    ret.Add(Path.Combine(path, name), file);
-                    continue;
-                }
-                foreach (var child in await GetPathAndFile(await file.GetChildrenAsync(), Path.Combine(path, name)))
-                {
-                    ret.Add(child.Key, child.Value);
-                }
-            }
-            return ret;
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using AlsaLix.NetWork;
@@ -36,6 +37,34 @@ namespace AlsaLix.Forms
             var info = await HttpDownload.CreateTaskInfo(links, path, DefaultConfig.DownloadThreadNum,
                 DefaultConfig.UserOldProgramme, data, null, 10485760);
             DownloadTaskManager.Manager.CreateTask(info);
+        }
+
+        /// <summary>
+        /// 本地路径 -> 文件, 文件夹递归展开并保留相对的文件夹
+        /// </summary>
+        protected static async Task<Dictionary<string, T>> GetPathAndFile<T>(List<T> files, string path,
+            Func<T, string> fileName, Func<T, bool> dir, Func<T, Task<List<T>>> children)
+        {
+            var ret = new Dictionary<string, T>();
+            Directory.CreateDirectory(path);
+            foreach (var file in files)
+            {
+                var name = Path.GetFileName(fileName(file));
+                if (string.IsNullOrEmpty(name) || name == "." || name == "..")
+                {
+                    continue;
+                }
+                if (!dir(file))
+                {
+                    ret.Add(Path.Combine(path, name), file);
+                    continue;
+                }
+                foreach (var child in await GetPathAndFile(await children(file), Path.Combine(path, name), fileName, dir, children))
+                {
+                    ret.Add(child.Key, child.Value);
+                }
+            }
+            return ret;
         }
 
         private void BrowseButton_Click(object sender, EventArgs e)

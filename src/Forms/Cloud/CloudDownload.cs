@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Threading.Tasks;
 using AlsaLix.NetWork.Cloud;
 
@@ -20,7 +19,7 @@ namespace AlsaLix.Forms.Cloud
         protected override async Task<int> DownloadFiles(string path)
         {
             var failed = 0;
-            foreach (var pair in await GetPathAndFile(_files, path))
+            foreach (var pair in await GetPathAndFile(_files, path, v => v.FileName, v => v.Dir, v => v.GetChildrenAsync()))
             {
                 var links = await pair.Value.GetLinks();
                 if (links == null)
@@ -31,33 +30,6 @@ namespace AlsaLix.Forms.Cloud
                 await CreateTask(links, pair.Key, new Dictionary<string, string> { ["From"] = "Cloud" });
             }
             return failed;
-        }
-
-        /// <summary>
-        /// 本地路径 -> 文件, 文件夹递归展开并保留相对的文件夹
-        /// </summary>
-        private static async Task<Dictionary<string, CloudFile>> GetPathAndFile(List<CloudFile> files, string path)
-        {
-            var ret = new Dictionary<string, CloudFile>();
-            Directory.CreateDirectory(path);
-            foreach (var file in files)
-            {
-                var name = Path.GetFileName(file.FileName);
-                if (string.IsNullOrEmpty(name) || name == "." || name == "..")
-                {
-                    continue;
-                }
-                if (!file.Dir)
-                {
-                    ret.Add(Path.Combine(path, name), file);
-                    continue;
-                }
-                foreach (var child in await GetPathAndFile(await file.GetChildrenAsync(), Path.Combine(path, name)))
-                {
-                    ret.Add(child.Key, child.Value);
-                }
-            }
-            return ret;
         }
     }
 }
