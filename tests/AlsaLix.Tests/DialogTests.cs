@@ -17,28 +17,16 @@ using Xunit;
 namespace AlsaLix.Tests
 {
     /// <summary>
-    /// The dialogs are built but never shown: their handlers are called as a click would.
+    /// The dialogs live on the thread of Ui and are driven through their own handlers; the tests'
+    /// own network calls stay off that thread.
     /// </summary>
     public class DialogTests
     {
-        /// <summary>
-        /// Unshown forms have no message loop: awaits must not return to one.
-        /// </summary>
-        static DialogTests() => WindowsFormsSynchronizationContext.AutoInstall = false;
-
         private static async Task<BaiduNetDiskUser> SignIn()
         {
             if (Program.User == null) Program.User = await User.Login("demo", "demo123");
             return (await Program.User.GetBaiduUserList()).First();
         }
-
-        private static T Field<T>(object form, string name) =>
-            (T) form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-
-        private static object Call(object form, string name, params object[] args) =>
-            form.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
-
-        private static void Click(object form, string handler) => Call(form, handler, null, EventArgs.Empty);
 
         private static async Task Until(Func<Task<bool>> condition)
         {
@@ -60,12 +48,19 @@ namespace AlsaLix.Tests
         public async Task BaiduFolderDownloadMakesOneTaskPerFileThatTheCheckUnpacks()
         {
             var user = await SignIn();
-            Main.MainForm.MainUser = user;
             var docs = (await user.GetRootFiles()).First(v => v.FileName == "docs");
             var readme = (await docs.GetChildrenAsync()).Single();
             var folder = NewFolder();
 
-            Assert.Equal(0, await (Task<int>) Call(new Download(new List<BaiduNetDiskFile> {docs}), "DownloadFiles", folder));
+            Ui.Run(() =>
+            {
+                Main.MainForm.MainUser = user;
+                var form = new Download(new List<BaiduNetDiskFile> {docs});
+                const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
+                ((TextBox) typeof(DownloadForm).GetField("PathTextBox", flags).GetValue(form)).Text = folder;
+                typeof(DownloadForm).GetMethod("DownloadButton_Click", flags).Invoke(form, new object[] {null, EventArgs.Empty});
+                Ui.Until(() => form.IsDisposed, 60);
+            });
 
             var task = DownloadTaskManager.Manager.TaskList.Values.Single(v => v.DownloadPath.StartsWith(folder));
             Assert.Equal(Path.Combine(folder, "docs", "readme.txt.tmp.zip"), task.DownloadPath);
@@ -77,15 +72,23 @@ namespace AlsaLix.Tests
         }
 
         [Fact]
-        public async Task ShareDownloadRefusesAWrongPasswordAndListsWithTheRightOne()
+        public void ShareDownloadRefusesAWrongPasswordAndListsWithTheRightOne()
         {
-            var form = new ShareDownload(new BaiduNetDiskShare(1001, 2002, true));
-            var list = Field<ListView>(form, "FileList");
+            Ui.Run(() =>
+            {
+                Ui.Answers.Enqueue("abce");
+                var refused = new ShareDownload(new BaiduNetDiskShare(1001, 2002, true));
+                refused.Show();
+                Ui.Until(() => refused.IsDisposed);
 
-            Assert.False(await (Task<bool>) Call(form, "ListFiles", "abce"));
-            Assert.Empty(list.Items);
-            Assert.True(await (Task<bool>) Call(form, "ListFiles", "abcd"));
-            Assert.Equal("readme.txt", list.Items.Cast<ListViewItem>().Single().Text);
+                Ui.Answers.Enqueue("abcd");
+                var form = new ShareDownload(new BaiduNetDiskShare(1001, 2002, true));
+                form.Show();
+                var list = Ui.Field<ListView>(form, "FileList");
+                Ui.Until(() => list.Items.Count > 0);
+                Assert.Equal(new[] {"readme.txt"}, Ui.Texts(list));
+                form.Close();
+            });
         }
 
         [Fact]
@@ -95,10 +98,13 @@ namespace AlsaLix.Tests
             var name = Guid.NewGuid().ToString("N") + ".txt";
             var file = Path.Combine(NewFolder(), name);
             File.WriteAllText(file, "a secret kept from the netdisk");
-            var form = new Upload(user, new[] {file}, "/");
-            Field<CheckBox>(form, "EncryptCheckBox").Checked = true;
 
-            Click(form, "UploadButton_Click");
+            Ui.Run(() =>
+            {
+                var form = new Upload(user, new[] {file}, "/");
+                Ui.Field<CheckBox>(form, "EncryptCheckBox").Checked = true;
+                Ui.Call(form, "UploadButton_Click");
+            });
 
             BaiduNetDiskFile stored = null;
             await Until(async () => (stored = await user.GetFileByPath("/" + name)) != null);
@@ -115,7 +121,7 @@ namespace AlsaLix.Tests
             new Random().NextBytes(bytes);
             File.WriteAllBytes(file, bytes);
 
-            Click(new CloudUploadForm(user, new[] {file}, "/"), "UploadButton_Click");
+            Ui.Run(() => Ui.Call(new CloudUploadForm(user, new[] {file}, "/"), "UploadButton_Click"));
 
             await Until(async () => (await Program.User.GetCloudRootFiles()).Any(v => v.FileName == name));
             var cloud = (await Program.User.GetCloudRootFiles()).Single(v => v.FileName == name);
@@ -126,11 +132,14 @@ namespace AlsaLix.Tests
         public void SettingSavesAChangedValue()
         {
             var old = Config.DefaultConfig.DownloadThreadNum;
-            var form = new Setting();
-            Field<NumericUpDown>(form, "DownloadThreadNumUpDown").Value = old + 1;
             try
             {
-                Click(form, "SaveButton_Click");
+                Ui.Run(() =>
+                {
+                    var form = new Setting();
+                    Ui.Field<NumericUpDown>(form, "DownloadThreadNumUpDown").Value = old + 1;
+                    Ui.Call(form, "SaveButton_Click");
+                });
                 var saved = JsonConvert.DeserializeObject<Config>(
                     File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config.json")));
                 Assert.Equal(old + 1, saved.DownloadThreadNum);
