@@ -15,19 +15,11 @@ namespace AlsaLix.NetWork.UploadCore.BaiduNetDiskUploadCore
     /// <summary>
     /// 百度网盘分块上传: precreate 取得 uploadid, 各块经 superfile2 上传 (ThreadNum 块同时), 最后 create 按序合成文件
     /// </summary>
-    internal class BaiduNetDiskUpload : IUpload
+    internal class BaiduNetDiskUpload : UploadTask, IUpload
     {
         public BaiduNetDiskUploadInfo Info { get; }
 
         private readonly List<IBaiduNetDiskUploadThread> _threads = new List<IBaiduNetDiskUploadThread>();
-
-        private UploadStateEnum _state;
-
-        private DateTime _speedTime = DateTime.Now;
-
-        private float _speedDone;
-
-        private long _speed;
 
         /// <param name="netDiskPath">目标文件夹, 文件名不变</param>
         public BaiduNetDiskUpload(BaiduNetDiskUser user, string filePath, string netDiskPath, bool encrypt, long blockSize = 4 * 1024 * 1024)
@@ -52,45 +44,17 @@ namespace AlsaLix.NetWork.UploadCore.BaiduNetDiskUploadCore
         internal BaiduNetDiskUpload(BaiduNetDiskUploadInfo info, UploadStateEnum state)
         {
             Info = info;
-            _state = state;
+            StateValue = state;
         }
 
         public string FilePath => Info.FilePath;
-
-        public UploadStateEnum State
-        {
-            get { return _state; }
-            private set
-            {
-                _state = value;
-                UploadStateChangedEvent?.Invoke(this, value);
-            }
-        }
 
         public string Type => "BaiduNetDisk";
 
         public int ThreadNum { get; set; } = 4;
 
-        /// <summary>
-        /// 约每秒按已传字节数更新一次
-        /// </summary>
-        public long UploadSpeed
-        {
-            get
-            {
-                var now = DateTime.Now;
-                if ((now - _speedTime).TotalSeconds >= 1)
-                {
-                    _speed = (long) ((UploadPercentage - _speedDone) / (now - _speedTime).TotalSeconds);
-                    _speedTime = now;
-                    _speedDone = UploadPercentage;
-                }
-                return _speed;
-            }
-        }
-
         /// <summary> 已完成块的字节数 </summary>
-        public float UploadPercentage => Info.Blocks.Where(v => v.Completed).Sum(v => v.To - v.From);
+        public override float UploadPercentage => Info.Blocks.Where(v => v.Completed).Sum(v => v.To - v.From);
 
         public Cookies UserCookies
         {
@@ -98,13 +62,7 @@ namespace AlsaLix.NetWork.UploadCore.BaiduNetDiskUploadCore
             set { Info.Cookies = value.ToString(); }
         }
 
-        public string Domain { get; set; }
-
-        public string UserAgent { get; set; }
-
         public long FileSize => Info.FileSize;
-
-        public event UploadEventDelegate.UploadStateChanged UploadStateChangedEvent;
 
         public void Start()
         {

@@ -9,21 +9,13 @@ namespace AlsaLix.NetWork.UploadCore.OneDriveUploadCore
     /// <summary>
     /// OneDrive 上传: 按序逐块 (5 MB) PUT 到服务开出的上传会话
     /// </summary>
-    internal class OneDriveUpload : IUpload
+    internal class OneDriveUpload : UploadTask, IUpload
     {
         private const long BlockSize = 5 * 1024 * 1024;
 
         public OneDriveUploadInfo Info { get; }
 
         private OneDriveUploadThread _thread;
-
-        private UploadStateEnum _state;
-
-        private DateTime _speedTime = DateTime.Now;
-
-        private float _speedDone;
-
-        private long _speed;
 
         /// <param name="oneDrivePath">目标文件夹, 文件名不变</param>
         public OneDriveUpload(OneDriveUser user, string filePath, string oneDrivePath)
@@ -34,7 +26,7 @@ namespace AlsaLix.NetWork.UploadCore.OneDriveUploadCore
                 FileSize = new FileInfo(filePath).Length,
                 UploadUrl = Task.Run(() => user.CreateUploadSession(oneDrivePath.TrimEnd('/') + "/" + Path.GetFileName(filePath))).Result
             };
-            if (Info.UploadUrl == null) _state = UploadStateEnum.Faulted;
+            if (Info.UploadUrl == null) StateValue = UploadStateEnum.Faulted;
         }
 
         /// <summary>
@@ -43,54 +35,20 @@ namespace AlsaLix.NetWork.UploadCore.OneDriveUploadCore
         internal OneDriveUpload(OneDriveUploadInfo info, UploadStateEnum state)
         {
             Info = info;
-            _state = state;
+            StateValue = state;
         }
 
         public string FilePath => Info.FilePath;
-
-        public UploadStateEnum State
-        {
-            get { return _state; }
-            private set
-            {
-                _state = value;
-                UploadStateChangedEvent?.Invoke(this, value);
-            }
-        }
 
         public string Type => "OneDrive";
 
         public int ThreadNum { get; set; } = 1;
 
-        /// <summary>
-        /// 约每秒按已传字节数更新一次
-        /// </summary>
-        public long UploadSpeed
-        {
-            get
-            {
-                var now = DateTime.Now;
-                if ((now - _speedTime).TotalSeconds >= 1)
-                {
-                    _speed = (long) ((UploadPercentage - _speedDone) / (now - _speedTime).TotalSeconds);
-                    _speedTime = now;
-                    _speedDone = UploadPercentage;
-                }
-                return _speed;
-            }
-        }
-
-        public float UploadPercentage => Info.UploadedLength;
+        public override float UploadPercentage => Info.UploadedLength;
 
         public Cookies UserCookies { get; set; }
 
-        public string Domain { get; set; }
-
-        public string UserAgent { get; set; }
-
         public long FileSize => Info.FileSize;
-
-        public event UploadEventDelegate.UploadStateChanged UploadStateChangedEvent;
 
         public void Start()
         {
