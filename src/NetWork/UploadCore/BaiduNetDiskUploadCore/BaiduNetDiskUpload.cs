@@ -148,7 +148,7 @@ namespace AlsaLix.NetWork.UploadCore.BaiduNetDiskUploadCore
         {
             try
             {
-                var j = JObject.Parse(new HttpClient { Cookies = UserCookies }.Post("http://pan.baidu.com/api/" + api, data));
+                var j = JObject.Parse(new HttpClient { Cookies = UserCookies }.Post(BaiduNetDiskUser.Pan + "/api/" + api, data));
                 if (j.Value<int>("errno") == 0) return j;
                 LogHelper.Error($"{api} error: {j.ToString(Formatting.None)}");
             }
