@@ -224,6 +224,7 @@ def service(path, q, f, h, method, body):
     if path == '/pancSearch':
         text, page, found = q.get('text', ''), int(q.get('page') or 0), []
         for sid, s in sorted(S['shares'].items()):
+            if s['pwd']: continue
             files = next(u['files'] for u in S['baidu'].values() if u['uk'] == s['uk'])
             for p in sorted(p for p in files if any(under(p, t) for t in s['paths'])):
                 if text and text.lower() in base(p).lower():

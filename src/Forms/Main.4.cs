@@ -657,7 +657,13 @@ namespace AlsaLix.Forms
 
         private void NotifyIcon_BalloonTipClicked(object sender, EventArgs e)
         {
-            Process.Start(_shareUrl);
+            try
+            {
+                Process.Start(_shareUrl);
+            }
+            catch
+            {
+            }
         }
 
         private void FileExplorer_ColumnClick(object sender, ColumnClickEventArgs e)

@@ -43,6 +43,11 @@ namespace AlsaLix.Forms
 
         private void SaveButton_Click(object sender, EventArgs e)
         {
+            if (string.IsNullOrWhiteSpace(DownloadPathTextBox.Text) || string.IsNullOrWhiteSpace(VedioCachePathTextBox.Text))
+            {
+                MessageBox.Show("路径不能为空");
+                return;
+            }
             DefaultConfig.DownloadPath = DownloadPathTextBox.Text;
             DefaultConfig.VedioCachePath = VedioCachePathTextBox.Text;
             DefaultConfig.DownloadThreadNum = (int)DownloadThreadNumUpDown.Value;

@@ -129,7 +129,7 @@ namespace AlsaLix.Tests
         }
 
         [Fact]
-        public void SettingSavesAChangedValue()
+        public void SettingSavesAChangedValueAndRefusesAnEmptyFolder()
         {
             var old = Config.DefaultConfig.DownloadThreadNum;
             try
@@ -137,6 +137,12 @@ namespace AlsaLix.Tests
                 Ui.Run(() =>
                 {
                     var form = new Setting();
+                    var path = Ui.Field<TextBox>(form, "DownloadPathTextBox");
+                    var kept = path.Text;
+                    path.Text = string.Empty;
+                    Ui.Call(form, "SaveButton_Click");
+                    Assert.Equal(kept, Config.DefaultConfig.DownloadPath);
+                    path.Text = kept;
                     Ui.Field<NumericUpDown>(form, "DownloadThreadNumUpDown").Value = old + 1;
                     Ui.Call(form, "SaveButton_Click");
                 });

@@ -32,7 +32,7 @@ namespace AlsaLix.Tests
             if (Program.User == null) Program.User = Task.Run(() => User.Login("demo", "demo123")).Result;
             if (Form.Visible) return;
             Form.Show();
-            Ui.Until(() => Form.MainUser != null && List("SquareListView").Items.Count > 0 && List("CloudOfflineDownloadTaskListView").Parent.Controls.Cast<Control>().Any(v => v.Text.StartsWith("剩余配额")), 60);
+            Ui.Until(() => Form.MainUser != null && List("FileExplorer").Items.Count > 0 && List("CloudFileExplorer").Items.Count > 0 && List("SquareListView").Items.Count > 0 && List("CloudOfflineDownloadTaskListView").Parent.Controls.Cast<Control>().Any(v => v.Text.StartsWith("剩余配额")), 60);
         }
 
         [Fact]
@@ -109,7 +109,7 @@ namespace AlsaLix.Tests
                 var search = List("SearchListView");
                 Ui.Field<TextBox>(Form, "SearchTextbox").Text = "txt";
                 Ui.Call(Form, "SearchButton_Click");
-                Ui.Until(() => Ui.Texts(search).Contains("readme.txt"));
+                Ui.Until(() => Ui.Texts(search).SequenceEqual(new[] {"notes.txt"}));
                 Ui.Call(Form, "SearchNextPageButton_Click");
                 Ui.Until(() => search.Items.Count == 0);
                 Ui.Call(Form, "SearchPreviousPageButton_Click");

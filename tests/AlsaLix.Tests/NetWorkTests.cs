@@ -161,10 +161,10 @@ namespace AlsaLix.Tests
         [Fact]
         public async Task ShareSearchByPage()
         {
-            var item = (await PancApi.Search("README", 0)).Single();
-            Assert.Equal("readme.txt", item.Title);
-            Assert.Equal("http://pan.baidu.com/share/link?shareid=1001&uk=2002", item.Link);
-            Assert.Empty(await PancApi.Search("README", 1));
+            var item = (await PancApi.Search("TXT", 0)).Single();
+            Assert.Equal("notes.txt", item.Title);
+            Assert.Equal("http://pan.baidu.com/share/link?shareid=1002&uk=2002", item.Link);
+            Assert.Empty(await PancApi.Search("TXT", 1));
         }
 
         [Fact]

@@ -53,10 +53,13 @@ namespace AlsaLix.NetWork.UploadCore
 
         internal void Save(IUpload task, object info)
         {
-            var p = TaskList.FirstOrDefault(v => v.Value == task);
-            if (p.Value == null) return;
-            Config.DefaultConfig.UploadList[p.Key] = new UploadItem { Type = task.Type, State = task.State, Info = JObject.FromObject(info) };
-            Config.DefaultConfig.SaveToDefualt();
+            lock (Config.DefaultConfig)
+            {
+                var p = TaskList.FirstOrDefault(v => v.Value == task);
+                if (p.Value == null) return;
+                Config.DefaultConfig.UploadList[p.Key] = new UploadItem { Type = task.Type, State = task.State, Info = JObject.FromObject(info) };
+                Config.DefaultConfig.SaveToDefualt();
+            }
         }
 
         /// <summary>
@@ -83,8 +86,11 @@ namespace AlsaLix.NetWork.UploadCore
         public void AddTask(IUpload task)
         {
             task.UploadStateChangedEvent += Task_UploadStateChangedEvent;
-            Config.DefaultConfig.UploadList.Add(null);
-            TaskList.Add(TaskList.Count, task);
+            lock (Config.DefaultConfig)
+            {
+                Config.DefaultConfig.UploadList.Add(null);
+                TaskList.Add(TaskList.Count, task);
+            }
             task.Save();
         }
 
@@ -110,16 +116,19 @@ namespace AlsaLix.NetWork.UploadCore
         {
             if (!TaskList.ContainsKey(id)) return;
             TaskList[id].Stop();
-            TaskList.Remove(id);
-            // 其余任务按原顺序重新编号
-            var after = TaskList.OrderBy(v => v.Key).Select(v => v.Value).ToArray();
-            TaskList.Clear();
-            foreach (var task in after)
+            lock (Config.DefaultConfig)
             {
-                TaskList.Add(TaskList.Count, task);
+                TaskList.Remove(id);
+                // 其余任务按原顺序重新编号
+                var after = TaskList.OrderBy(v => v.Key).Select(v => v.Value).ToArray();
+                TaskList.Clear();
+                foreach (var task in after)
+                {
+                    TaskList.Add(TaskList.Count, task);
+                }
+                Config.DefaultConfig.UploadList.RemoveAt(id);
+                Config.DefaultConfig.SaveToDefualt();
             }
-            Config.DefaultConfig.UploadList.RemoveAt(id);
-            Config.DefaultConfig.SaveToDefualt();
         }
 
         public int GetTaskIdByPath(string path)
