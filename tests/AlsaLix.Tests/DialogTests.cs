@@ -132,6 +132,7 @@ namespace AlsaLix.Tests
         public void SettingSavesAChangedValueAndRefusesAnEmptyFolder()
         {
             var old = Config.DefaultConfig.DownloadThreadNum;
+            var oldPath = Config.DefaultConfig.DownloadPath;
             try
             {
                 Ui.Run(() =>
@@ -153,6 +154,7 @@ namespace AlsaLix.Tests
             finally
             {
                 Config.DefaultConfig.DownloadThreadNum = old;
+                Config.DefaultConfig.DownloadPath = oldPath;
                 Config.DefaultConfig.SaveToDefualt();
             }
         }
