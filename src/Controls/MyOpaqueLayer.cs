@@ -85,6 +85,8 @@ namespace AlsaLix.Controls
             var height = base.Size.Height;
             e.Graphics.DrawRectangle(p, 0, 0, width, height);
             e.Graphics.FillRectangle(b, 0, 0, width, height);
+            p.Dispose();
+            b.Dispose();
         }
 
         //重写CreateParams是为了支持透明

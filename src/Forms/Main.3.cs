@@ -38,7 +38,7 @@ namespace AlsaLix.Forms
             foreach (var i in DownloadTaskManager.Manager.TaskList.ToArray())
             {
                 // A task whose key equals the current row count is new and gets a row appended;
-                // any other key updates an existing row.
+                // a lower key updates its row, and a higher one waits until the rows before it exist.
                 if (DownloadListView.Items.Count == i.Key)
                 {
                     // A new task with no path yet gets no row; it is added on a later tick, once
@@ -63,7 +63,7 @@ namespace AlsaLix.Forms
                         DownloadListView.Items.Add(listViewItem);
                     }
                 }
-                else
+                else if (i.Key < DownloadListView.Items.Count)
                 {
                     // Column order is fixed: 0 key, 1 file name, 2 full path, 3 speed, 4 percent,
                     // 5 download state, 6 file state. Keep it in step with the row built above.
@@ -163,7 +163,7 @@ namespace AlsaLix.Forms
         /// <summary>
         /// App Close
         /// </summary>
-        private async void Main_FormClosing(object sender, FormClosingEventArgs e)
+        private void Main_FormClosing(object sender, FormClosingEventArgs e)
         {
             // The timer stops first so ticks don't redraw the lists or retrigger shutdown while
             // tasks are being saved.
@@ -171,9 +171,9 @@ namespace AlsaLix.Forms
             // AutoManager is turned off before stopping so the manager doesn't restart the tasks
             // being stopped.
             DownloadTaskManager.Manager.AutoManager = false;
-            // Because this handler is async void, closing goes ahead while StopAndSave is being
-            // awaited; the code after the await may run after the form is gone.
-            await DownloadTaskManager.Manager.StopAndSave();
+            // The window waits for the tasks to be stopped and saved before it closes; the stop
+            // runs off this thread, since its continuation can't come back to a waiting thread.
+            Task.Run(() => DownloadTaskManager.Manager.StopAndSave()).Wait();
             UploadTaskManager.Manager.AutoManager = false;
             UploadTaskManager.Manager.Stop();
             if (Config.DefaultConfig.AutoClearCache)
@@ -389,11 +389,11 @@ namespace AlsaLix.Forms
 
         private void OpenFolderAndSelectFile(string fileFullName)
         {
-            // /select opens Explorer with the file highlighted. A path containing commas or spaces
-            // is passed without quotes.
+            // /select opens Explorer with the file highlighted. The path is quoted so that commas
+            // and spaces in it don't split it.
             Process.Start(new ProcessStartInfo("Explorer.exe")
             {
-                Arguments = "/e,/select," + fileFullName
+                Arguments = "/e,/select,\"" + fileFullName + "\""
             });
         }
 
@@ -459,6 +459,7 @@ namespace AlsaLix.Forms
             var inputForm = new InputForm("请输入密码", "提示", "pass");
             inputForm.ShowDialog();
             var pass = inputForm.Input;
+            inputForm.Dispose();
             // The password must be 2 to 8 characters long.
             if (pass.Length > 8 || pass.Length <= 1)
             {

@@ -381,16 +381,16 @@ namespace AlsaLix.Forms
                 return;
             }
             _cmd.ShowOpaqueLayer(MainPanel, 125, true);
-            // The page number moves before the request, so a failed request still leaves the
-            // counter on the new page.
-            _searchPage++;
-            var items = await PancApi.Search(_searchText, _searchPage);
+            // The page number moves only once the request succeeds, so a failed request leaves
+            // the counter on the page shown.
+            var items = await PancApi.Search(_searchText, _searchPage + 1);
             if (items == null)
             {
                 MessageBox.Show("搜索时出现错误!");
                 _cmd.HideOpaqueLayer();
                 return;
             }
+            _searchPage++;
             RefreshItemToGui(items);
             _cmd.HideOpaqueLayer();
         }
@@ -409,14 +409,14 @@ namespace AlsaLix.Forms
                 return;
             }
             _cmd.ShowOpaqueLayer(MainPanel, 125, true);
-            _searchPage--;
-            var items = await PancApi.Search(_searchText, _searchPage);
+            var items = await PancApi.Search(_searchText, _searchPage - 1);
             if (items == null)
             {
                 MessageBox.Show("搜索时出现错误!");
                 _cmd.HideOpaqueLayer();
                 return;
             }
+            _searchPage--;
             RefreshItemToGui(items);
             _cmd.HideOpaqueLayer();
         }
@@ -715,8 +715,10 @@ namespace AlsaLix.Forms
         private async void SquareNextPageButton_Click(object sender, EventArgs e)
         {
             _cmd.ShowOpaqueLayer(MainPanel, 128, true);
-            _squarePage++;
-            RefreshItemToGui(await SquareApi.ListFile(100, _squarePage));
+            // As with the search, the page moves only when the next one is read.
+            var files = await SquareApi.ListFile(100, _squarePage + 1);
+            if (files != null) _squarePage++;
+            RefreshItemToGui(files);
             _cmd.HideOpaqueLayer();
         }
 
@@ -728,8 +730,9 @@ namespace AlsaLix.Forms
                 return;
             }
             _cmd.ShowOpaqueLayer(MainPanel, 128, true);
-            _squarePage--;
-            RefreshItemToGui(await SquareApi.ListFile(100, _squarePage));
+            var files = await SquareApi.ListFile(100, _squarePage - 1);
+            if (files != null) _squarePage--;
+            RefreshItemToGui(files);
             _cmd.HideOpaqueLayer();
         }
 

@@ -449,12 +449,17 @@ namespace AlsaLix.Forms
                 }
                 var msg = await Program.User.BindingBaiduUser(user_login.UserCookies);
                 // BindingBaiduUser returns an empty string on success. Any other text is shown as
-                // the failure reason, but loading still continues with a fresh user list.
+                // the failure reason; loading continues with a fresh user list if it holds a user.
                 if (msg != string.Empty)
                 {
                     MessageBox.Show(@"登陆失败: " + msg);
                 }
                 user = await Program.User.GetBaiduUserList();
+                if (user.Count == 0)
+                {
+                    Close();
+                    return;
+                }
             }
             //选择第一个用户为主用户
             MainUser = user.First();
@@ -620,19 +625,23 @@ namespace AlsaLix.Forms
                             //下载过程中刷新界面了 立刻结束
                             if (list != _guiFiles) return;
 
-                            // The thumbnail is stored under the file name as its key. The next
+                            // The thumbnail is stored under the file name as its key, on the
+                            // window's thread that also refreshes the list. The next
                             // RefreshItemToGui removes it again because it is not an icon name.
-                            IconList.Images.Add(file.FileName, img);
-                            // Every item with a matching text gets the thumbnail, so duplicate
-                            // names in one listing share a single image.
-                            for (var i = 0; i < FileExplorer.Items.Count; i++)
+                            Invoke(new Action(() =>
                             {
-                                var item = FileExplorer.Items[i];
-                                if (item.Text == file.FileName)
+                                IconList.Images.Add(file.FileName, img);
+                                // Every item with a matching text gets the thumbnail, so duplicate
+                                // names in one listing share a single image.
+                                for (var i = 0; i < FileExplorer.Items.Count; i++)
                                 {
-                                    item.ImageKey = file.FileName;
+                                    var item = FileExplorer.Items[i];
+                                    if (item.Text == file.FileName)
+                                    {
+                                        item.ImageKey = file.FileName;
+                                    }
                                 }
-                            }
+                            }));
                         }
                     }
                 }

@@ -74,60 +74,65 @@ namespace AlsaLix.NetWork
         /// </summary>
         private void _managerTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            if (Config.DefaultConfig.FirstDownload > 0)
+            // The window's thread adds and removes tasks while this tick reads them, so both
+            // hold the settings lock, as the saved list does.
+            lock (Config.DefaultConfig)
             {
-                TaskList.Values.FirstOrDefault(v => v.DownloadState == DownloadStateEnum.Waiting &&
-                                                    v.Info.ContentLength.GetSizeMb() < Config.DefaultConfig.FirstDownload)?.Start();
-            }
+                if (Config.DefaultConfig.FirstDownload > 0)
+                {
+                    TaskList.Values.FirstOrDefault(v => v.DownloadState == DownloadStateEnum.Waiting &&
+                                                        v.Info.ContentLength.GetSizeMb() < Config.DefaultConfig.FirstDownload)?.Start();
+                }
 
-            // At most one waiting task starts per tick, so ten free slots take about five seconds
-            // to fill.
-            if (TaskList.Values.Count(v => v.DownloadState == DownloadStateEnum.Downloading) < Config.DefaultConfig.DownloadParallelTask)
-            {
-                TaskList.Values.FirstOrDefault(v => v.DownloadState == DownloadStateEnum.Waiting)?.Start();
-            }
+                // At most one waiting task starts per tick, so ten free slots take about five seconds
+                // to fill.
+                if (TaskList.Values.Count(v => v.DownloadState == DownloadStateEnum.Downloading) < Config.DefaultConfig.DownloadParallelTask)
+                {
+                    TaskList.Values.FirstOrDefault(v => v.DownloadState == DownloadStateEnum.Waiting)?.Start();
+                }
 
-            // With a 500 ms interval, 20 slow ticks is about ten seconds below the speed threshold
-            // before a restart.
-            if (Config.DefaultConfig.AutoRestart > 0)
-            {
-                foreach (var httpDownload in
+                // With a 500 ms interval, 20 slow ticks is about ten seconds below the speed threshold
+                // before a restart.
+                if (Config.DefaultConfig.AutoRestart > 0)
+                {
+                    foreach (var httpDownload in
+                        TaskList.Values.Where(
+                            v =>
+                                v.DownloadState == DownloadStateEnum.Downloading &&
+                                v.DownloadSpeed < Config.DefaultConfig.AutoRestart).ToArray())
+                    {
+                        if (!_autoRestart.ContainsKey(httpDownload))
+                        {
+                            _autoRestart.Add(httpDownload, 0);
+                        }
+                        else
+                        {
+                            _autoRestart[httpDownload]++;
+                        }
+                    }
+                    // Strictly faster clears the counter; a speed exactly equal to the threshold
+                    // neither counts nor clears.
                     TaskList.Values.Where(
-                        v =>
-                            v.DownloadState == DownloadStateEnum.Downloading &&
-                            v.DownloadSpeed < Config.DefaultConfig.AutoRestart).ToArray())
-                {
-                    if (!_autoRestart.ContainsKey(httpDownload))
-                    {
-                        _autoRestart.Add(httpDownload, 0);
-                    }
-                    else
-                    {
-                        _autoRestart[httpDownload]++;
-                    }
-                }
-                // Strictly faster clears the counter; a speed exactly equal to the threshold
-                // neither counts nor clears.
-                TaskList.Values.Where(
-                        v =>
-                            v.DownloadState == DownloadStateEnum.Downloading &&
-                            v.DownloadSpeed > Config.DefaultConfig.AutoRestart).ToList()
-                                .ForEach(delegate(HttpDownload task)
-                                {
-                                    if (_autoRestart.ContainsKey(task))
+                            v =>
+                                v.DownloadState == DownloadStateEnum.Downloading &&
+                                v.DownloadSpeed > Config.DefaultConfig.AutoRestart).ToList()
+                                    .ForEach(delegate(HttpDownload task)
                                     {
-                                        _autoRestart.Remove(task);
-                                    }
-                                });
-                foreach (var k in _autoRestart.Where(v => v.Value >= 20).ToArray())
-                {
-                    _autoRestart.Remove(k.Key);
-                    LogHelper.Info($"Autorestart task: {k.Key.DownloadPath}");
-                    k.Key.StopAndSave();
-                    // Setting Waiting after saving lets a later tick start the task again.
-                    k.Key.DownloadState = DownloadStateEnum.Waiting;
+                                        if (_autoRestart.ContainsKey(task))
+                                        {
+                                            _autoRestart.Remove(task);
+                                        }
+                                    });
+                    foreach (var k in _autoRestart.Where(v => v.Value >= 20).ToArray())
+                    {
+                        _autoRestart.Remove(k.Key);
+                        LogHelper.Info($"Autorestart task: {k.Key.DownloadPath}");
+                        k.Key.StopAndSave();
+                        // Setting Waiting after saving lets a later tick start the task again.
+                        k.Key.DownloadState = DownloadStateEnum.Waiting;
+                    }
+                    Thread.Sleep(100);
                 }
-                Thread.Sleep(100);
             }
         }
 
@@ -156,25 +161,28 @@ namespace AlsaLix.NetWork
         public void ReloadTask()
         {
             LogHelper.Info("Reloading Tasks");
-            TaskList.Clear();
-            foreach (var down in Config.DefaultConfig.DownloadList)
+            lock (Config.DefaultConfig)
             {
-                if (!File.Exists(down.FilePath) && !File.Exists($@"{down.FilePath}.downloading"))
+                TaskList.Clear();
+                foreach (var down in Config.DefaultConfig.DownloadList)
                 {
-                    continue;
-                }
-                if (!File.Exists($@"{down.FilePath}.downloading"))
-                {
-                    TaskList.Add(TaskList.Count, new HttpDownload
+                    if (!File.Exists(down.FilePath) && !File.Exists($@"{down.FilePath}.downloading"))
                     {
-                        DownloadPath = down.FilePath,
-                        DownloadState = DownloadStateEnum.Completed,
-                        FileState =  down.FileState
-                    });
-                }
-                else
-                {
-                    TaskList.Add(TaskList.Count, HttpDownload.GetTaskByInfo(JsonConvert.DeserializeObject<DownloadInfo>((File.ReadAllText($@"{down.FilePath}.downloading")))));
+                        continue;
+                    }
+                    if (!File.Exists($@"{down.FilePath}.downloading"))
+                    {
+                        TaskList.Add(TaskList.Count, new HttpDownload
+                        {
+                            DownloadPath = down.FilePath,
+                            DownloadState = DownloadStateEnum.Completed,
+                            FileState =  down.FileState
+                        });
+                    }
+                    else
+                    {
+                        TaskList.Add(TaskList.Count, HttpDownload.GetTaskByInfo(JsonConvert.DeserializeObject<DownloadInfo>((File.ReadAllText($@"{down.FilePath}.downloading")))));
+                    }
                 }
             }
             foreach (var task in TaskList.Values)
@@ -190,14 +198,17 @@ namespace AlsaLix.NetWork
         private void Task_FileStateChangedEvent(object sender, FileStateChangedArgs args)
         {
             var task = (HttpDownload)sender;
-            // Tasks whose path is not in the saved list keep their state only in memory.
-            var d = Config.DefaultConfig.DownloadList.FirstOrDefault(v => v.FilePath == task.DownloadPath);
-            if (d == null)
+            lock (Config.DefaultConfig)
             {
-                return;
+                // Tasks whose path is not in the saved list keep their state only in memory.
+                var d = Config.DefaultConfig.DownloadList.FirstOrDefault(v => v.FilePath == task.DownloadPath);
+                if (d == null)
+                {
+                    return;
+                }
+                d.FileState = args.NewState;
+                Config.DefaultConfig.SaveToDefualt();
             }
-            d.FileState = args.NewState;
-            Config.DefaultConfig.SaveToDefualt();
         }
 
         public async Task StopAndSave()
@@ -265,10 +276,13 @@ namespace AlsaLix.NetWork
             task.DownloadStateChangedEvent += Task_DownloadStateChangedEvent;
             task.FileStateChangedEvent += Task_FileStateChangedEvent;
             task.CheckDelegate = BaiduNetDiskCheck;
-            // Using Count as the key keeps ids dense only while removals renumber the list.
-            TaskList.Add(TaskList.Count, task);
-            Config.DefaultConfig.DownloadList.Add(downList);
-            Config.DefaultConfig.SaveToDefualt();
+            lock (Config.DefaultConfig)
+            {
+                // Using Count as the key keeps ids dense only while removals renumber the list.
+                TaskList.Add(TaskList.Count, task);
+                Config.DefaultConfig.DownloadList.Add(downList);
+                Config.DefaultConfig.SaveToDefualt();
+            }
         }
     
         /// <summary>
@@ -289,6 +303,21 @@ namespace AlsaLix.NetWork
             // The archive is deleted before the hash check, so a failed check leaves only the
             // unpacked output.
             File.Delete(sender.DownloadPath);
+            lock (Config.DefaultConfig)
+            {
+                // A task removed while it was unpacked keeps no entry in the saved list.
+                if (GetTaskIdByPath(sender.DownloadPath) < 0) return FileStateEnum.Unknown;
+                Config.DefaultConfig.DownloadList.RemoveAll(v => v.FilePath == sender.DownloadPath);
+                // The task now points at the unpacked output, whatever the check finds, so that
+                // later lookups, removals, reloads and the saved file state use the new path.
+                sender.DownloadPath = outPath;
+                Config.DefaultConfig.DownloadList.Add(new DownloadItem
+                {
+                    FilePath = outPath,
+                    FileState = sender.FileState
+                });
+                Config.DefaultConfig.SaveToDefualt();
+            }
             if (!Program.Md5Flag)
             {
                 return FileStateEnum.Unknown;
@@ -309,16 +338,6 @@ namespace AlsaLix.NetWork
                 }));
             // A negative errno means no verdict; zero or above is cast directly to the file state.
             if (req.Value<int>("errno") < 0) return FileStateEnum.Unknown;
-            Config.DefaultConfig.DownloadList.RemoveAll(v => v.FilePath == sender.DownloadPath);
-            // The task now points at the unpacked output so that later lookups and removals use
-            // the new path.
-            TaskList[GetTaskIdByPath(sender.DownloadPath)].DownloadPath = outPath;
-            Config.DefaultConfig.DownloadList.Add(new DownloadItem
-            {
-                FilePath = outPath,
-                FileState =  (FileStateEnum) req.Value<int>("errno")
-            });
-            Config.DefaultConfig.SaveToDefualt();
             return (FileStateEnum) req.Value<int>("errno");
         }
 
@@ -369,17 +388,20 @@ namespace AlsaLix.NetWork
                     }
                 });
             }
-            TaskList.Remove(id);
-            // Remaining tasks are re-keyed in order, so ids held by the caller become invalid
-            // after a removal.
-            var afterList = TaskList.ToArray();
-            TaskList.Clear();
-            foreach (var p in afterList)
+            lock (Config.DefaultConfig)
             {
-                TaskList.Add(TaskList.Count, p.Value);
+                TaskList.Remove(id);
+                // Remaining tasks are re-keyed in order, so ids held by the caller become invalid
+                // after a removal.
+                var afterList = TaskList.ToArray();
+                TaskList.Clear();
+                foreach (var p in afterList)
+                {
+                    TaskList.Add(TaskList.Count, p.Value);
+                }
+                Config.DefaultConfig.DownloadList.RemoveAll(v => v.FilePath == task.DownloadPath);
+                Config.DefaultConfig.SaveToDefualt();
             }
-            Config.DefaultConfig.DownloadList.RemoveAll(v => v.FilePath == task.DownloadPath);
-            Config.DefaultConfig.SaveToDefualt();
         }
     }
 }

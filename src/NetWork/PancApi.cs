@@ -19,11 +19,11 @@ namespace AlsaLix.NetWork
             // Each search replaces the shared client, so concurrent searches share whichever
             // instance was assigned last.
             _client = new HttpClient {Referer = "http://pan.baidu.com/disk/main"};
-            var src = await _client.GetStringAsync(Format(LinkPancSearch, text, page));
-            // A response without a "list" member yields null here, and the ToList call below then
-            // throws.
+            var src = await _client.GetStringAsync(Format(LinkPancSearch, text.UrlEncode(), page));
+            // A response without a "list" member yields null here, which the callers report as
+            // a failed search.
             var json = JObject.Parse(src)["list"]?.Select(v => JsonConvert.DeserializeObject<PancItem>(v.ToString()));
-            return json.ToList();
+            return json?.ToList();
         }
     }
 

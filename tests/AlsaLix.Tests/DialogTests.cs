@@ -67,7 +67,7 @@ namespace AlsaLix.Tests
             Assert.Equal("BaiduNetDisk", task.Data["From"]);
             Assert.Equal(readme.ToString(), task.Data["NetDiskFile"]);
             var unpacked = Path.Combine(folder, "docs", "readme.txt");
-            await Until(() => Task.FromResult(File.Exists(unpacked) && !File.Exists(task.DownloadPath)));
+            await Until(() => Task.FromResult(task.DownloadPath == unpacked && File.Exists(unpacked) && !File.Exists(unpacked + ".tmp.zip")));
             Assert.Equal(readme.Md5, await FileTools.GetMd5HashFromFile(unpacked));
         }
 

@@ -60,12 +60,14 @@ namespace AlsaLix.Tests
         private static Task<string> Md5(HttpDownload task) => FileTools.GetMd5HashFromFile(task.DownloadPath);
 
         [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public async Task BaiduZipFromTwoLinksIsUnpackedAndChecked(bool damaged)
+        [InlineData(false, true)]
+        [InlineData(true, true)]
+        [InlineData(false, false)]
+        public async Task BaiduZipFromTwoLinksIsUnpackedAndChecked(bool damaged, bool md5Flag)
         {
             await CloudLinks();
-            Program.Md5Flag = true;
+            // 不能算 MD5 时不校验, 任务同样改指解出的文件
+            Program.Md5Flag = md5Flag;
             var links = (await _baidu.FileLinks(new List<BaiduNetDiskFile> { _file }))["data.bin"];
             var info = await HttpDownload.CreateTaskInfo(links, Path.Combine(_dir, "data.bin.tmp.zip"), 3, false,
                 new Dictionary<string, string> { ["From"] = "BaiduNetDisk", ["NetDiskFile"] = _file.ToString() },
@@ -74,13 +76,14 @@ namespace AlsaLix.Tests
             if (damaged) info.Blocks[2].CompletedLength = 65536;
             var task = Create(info);
 
-            Assert.True(Until(() => task.FileState == (damaged ? FileStateEnum.Error : FileStateEnum.Normal)));
+            Assert.True(Until(() => task.FileState == (!md5Flag ? FileStateEnum.Unknown : damaged ? FileStateEnum.Error : FileStateEnum.Normal)));
             Assert.Equal(2, links.Length);
             Assert.Equal(5, info.Blocks.Count);
             Assert.Equal(Path.Combine(_dir, "data.bin"), task.DownloadPath);
             Assert.Equal(!damaged, _file.Md5 == await Md5(task));
             Assert.False(File.Exists(task.DownloadPath + ".tmp.zip"));
             Assert.Equal(new[] { task.DownloadPath }, Config.DefaultConfig.DownloadList.Select(v => v.FilePath));
+            Assert.Equal(task.FileState, Config.DefaultConfig.DownloadList[0].FileState);
         }
 
         /// <summary>

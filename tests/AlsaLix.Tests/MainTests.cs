@@ -91,7 +91,8 @@ namespace AlsaLix.Tests
                 Ui.Call(Form, "CloudCreateFolderButton_Click");
                 Ui.Until(() => Ui.Texts(files).Contains("box"));
                 Open("CloudFileExplorer", "box", "CloudFileExplorer_MouseDoubleClick");
-                Ui.Until(() => Ui.Field<ComboBox>(Form, "CloudPathComboBox").Text == "/box");
+                // The path changes first and the folder's listing lands later: paste once it has.
+                Ui.Until(() => Ui.Field<ComboBox>(Form, "CloudPathComboBox").Text == "/box" && files.Items.Count == 0);
                 Ui.Call(Form, "粘贴ToolStripMenuItem_Click");
                 Ui.Until(() => Ui.Texts(files).SequenceEqual(new[] {"welcome.txt"}));
                 Ui.Call(Form, "BackButton_2_Click");

@@ -189,7 +189,8 @@ namespace AlsaLix.Tests
             var user = (await Program.User.GetOneDriveUserList()).Single(v => v.Id == "od1");
             Assert.Equal("demo@onedrive", user.Name);
             Assert.Contains(await user.GetRootFiles(), v => v.FileName == "hello.txt" && !v.Folder);
-            var name = Unique();
+            // 名字里的空格和 & 须编码后放进删除的地址
+            var name = Unique() + " & co";
             await user.CreateFolderToRoot(name);
             var folder = (await user.GetRootFiles()).Single(v => v.FileName == name);
             await folder.CreateFolder("sub");

@@ -100,6 +100,13 @@ namespace AlsaLix.Tests
             WaitFor(Manager.TaskList[0], UploadStateEnum.Completed);
             var got = (await od.GetRootFiles()).Single(v => v.FileName == Path.GetFileName(file));
             Assert.Equal(Md5(File.ReadAllBytes(file)), Md5(await new HttpClient().GetBytesAsync(got.DownloadLink, null)));
+
+            // 源文件已不在: 任务失败, 不再一直重试
+            var gone = NewFile(10);
+            var failing = new OneDriveUpload(od, gone, "/");
+            File.Delete(gone);
+            Manager.AddTask(failing);
+            WaitFor(failing, UploadStateEnum.Faulted);
         }
 
         [Fact]

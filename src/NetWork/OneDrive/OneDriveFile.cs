@@ -74,7 +74,7 @@ namespace AlsaLix.NetWork.OneDrive
 
         public async Task Delete()
         {
-            var url = $"http://api.filesquare.example/onedrive/delete?token={User.User.Token}&user={User.Id}&path={Path}";
+            var url = $"http://api.filesquare.example/onedrive/delete?token={User.User.Token}&user={User.Id}&path={Path.UrlEncode()}";
             await new HttpClient().GetAsync(url);
         }
 

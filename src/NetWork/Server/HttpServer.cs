@@ -43,9 +43,10 @@ namespace AlsaLix.NetWork.Server
                     LogHelper.Info($"Listen host: {_prefixe}");
                     while (true)
                     {
+                        HttpListenerContext ctx = null;
                         try
                         {
-                            var ctx = _listener.GetContext();
+                            ctx = _listener.GetContext();
 
                             if (ctx.Request.HttpMethod.EqualsIgnoreCase("OPTIONS"))
                             {
@@ -84,6 +85,7 @@ namespace AlsaLix.NetWork.Server
                         catch (Exception e)
                         {
                             LogHelper.Error("handle requst error", e);
+                            ctx?.Response.Abort();
                         }
                     }
 // ReSharper disable once FunctionNeverReturns
@@ -159,7 +161,7 @@ namespace AlsaLix.NetWork.Server
                 foreach (var s in _postString.Split('&'))
                 {
                     if (_dictionary.ContainsKey(s.Split('=').First().ToLower())) continue;
-                    _dictionary.Add(s.Split('=').First().ToLower(), s.Split('=').Last());
+                    _dictionary.Add(s.Split('=').First().ToLower(), s.Split(new[] {'='}, 2).Last());
                 }
             }
         }

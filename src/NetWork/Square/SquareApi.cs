@@ -30,7 +30,7 @@ namespace AlsaLix.NetWork.Square
 
         public static async Task<List<SquareFile>> SearchFile(string text, int num = 10)
         {
-            var j = JObject.Parse(await new HttpClient().GetAsync($"http://api.filesquare.example/square/search?content={text}&num={num}"));
+            var j = JObject.Parse(await new HttpClient().GetAsync($"http://api.filesquare.example/square/search?content={text.UrlEncode()}&num={num}"));
             if (j.Value<int>("errno") != 0) return null;
             return j["list"].Select(v => JsonConvert.DeserializeObject<SquareFile>(v.ToString())).ToList();
         }

@@ -103,6 +103,7 @@ namespace AlsaLix.NetWork.Server.Handles
             catch (System.Exception e)
             {
                 LogHelper.Error("Http video proxy error", e);
+                ctx.Response.Abort();
             }
         }
     }

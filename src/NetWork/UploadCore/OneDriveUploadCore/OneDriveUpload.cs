@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using AlsaLix.NetWork.OneDrive;
 using AlsaLix.Tools;
@@ -65,6 +66,7 @@ namespace AlsaLix.NetWork.UploadCore.OneDriveUploadCore
                 To = Math.Min(Info.UploadedLength + BlockSize, Info.FileSize)
             });
             _thread.ThreadCompletedEvent += Thread_ThreadCompletedEvent;
+            new Thread(_thread.Start).Start();
         }
 
         private void Thread_ThreadCompletedEvent(OneDriveUploadThread thread)
@@ -72,7 +74,9 @@ namespace AlsaLix.NetWork.UploadCore.OneDriveUploadCore
             lock (Info)
             {
                 if (State != UploadStateEnum.Uploading) return;
-                if (Info.UploadedLength < Info.FileSize) NextBlock();
+                // 块没传完就是出错了 (源文件读不了): 任务失败, 可重新开始
+                if (!thread.Block.Completed) State = UploadStateEnum.Faulted;
+                else if (Info.UploadedLength < Info.FileSize) NextBlock();
                 else State = UploadStateEnum.Completed;
             }
         }

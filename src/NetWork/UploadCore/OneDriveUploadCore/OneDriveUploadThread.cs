@@ -21,8 +21,6 @@ namespace AlsaLix.NetWork.UploadCore.OneDriveUploadCore
             Block = block;
 
             Block.Uploading = true;
-
-            new Thread(Start).Start();
         }
 
         private bool _stop;
@@ -102,8 +100,9 @@ namespace AlsaLix.NetWork.UploadCore.OneDriveUploadCore
             }
             catch (IOException e)
             {
+                // The file can't be read: the block ends unfinished, and the caller fails the task.
                 LogHelper.Error("upload data error", e);
-                new Thread(Start).Start();
+                ThreadCompletedEvent?.Invoke(this);
             }
         }
 

@@ -55,6 +55,8 @@ namespace AlsaLix.NetWork.Server.Handles.Guanjia
                 }
                 return;
             }
+
+            ContextTools.Close(ctx, "error", 200, "application/json");
         }
     }
 }
