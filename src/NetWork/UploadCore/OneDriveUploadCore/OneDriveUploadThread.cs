@@ -98,7 +98,7 @@ namespace AlsaLix.NetWork.UploadCore.OneDriveUploadCore
                 }
                 new Thread(Start).Start();
             }
-            catch (IOException e)
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
                 // The file can't be read: the block ends unfinished, and the caller fails the task.
                 LogHelper.Error("upload data error", e);
