@@ -48,7 +48,7 @@ namespace AlsaLix
                     return;
                 }
                 Config.DefaultConfig.Token = user.Token;
-                Config.DefaultConfig.SaveToDefualt();
+                Config.DefaultConfig.SaveToDefault();
             }
 
             User = user;

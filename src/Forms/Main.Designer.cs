@@ -98,7 +98,7 @@ namespace AlsaLix.Forms
             尝试转移到四酱云ToolStripMenuItem = new ToolStripMenuItem();
             分享到文件广场ToolStripMenuItem = new ToolStripMenuItem();
             toolStripSeparator1 = new ToolStripSeparator();
-            ExplorerMenu_2 = new ContextMenuStrip(components);
+            ExplorerBlankMenu = new ContextMenuStrip(components);
             上传ToolStripMenuItem = new ToolStripMenuItem();
             创建文件夹ToolStripMenuItem = new ToolStripMenuItem();
             显示方式ToolStripMenuItem = new ToolStripMenuItem();
@@ -109,8 +109,8 @@ namespace AlsaLix.Forms
             tabPage1 = new TabPage();
             tabPage2 = new TabPage();
             CloudFileExplorer = new DoubleBufferListView();
-            BackButton_2 = new Button();
-            UpdateFileListButton_2 = new Button();
+            CloudBackButton = new Button();
+            CloudUpdateButton = new Button();
             CloudCreateFolderButton = new Button();
             label2 = new Label();
             CloudPathComboBox = new ComboBox();
@@ -122,7 +122,7 @@ namespace AlsaLix.Forms
             加密分享ToolStripMenuItem = new ToolStripMenuItem();
             复制ToolStripMenuItem1 = new ToolStripMenuItem();
             文件广场ToolStripMenuItem = new ToolStripMenuItem();
-            CloudExplorerMenu_2 = new ContextMenuStrip(components);
+            CloudExplorerBlankMenu = new ContextMenuStrip(components);
             上传文件ToolStripMenuItem = new ToolStripMenuItem();
             新建文件夹ToolStripMenuItem = new ToolStripMenuItem();
             粘贴ToolStripMenuItem = new ToolStripMenuItem();
@@ -150,9 +150,9 @@ namespace AlsaLix.Forms
             OneDriveExplorerMenu = new ContextMenuStrip(components);
             下载ToolStripMenuItem3 = new ToolStripMenuItem();
             删除ToolStripMenuItem4 = new ToolStripMenuItem();
-            OneDriveExplorerMenu_2 = new ContextMenuStrip(components);
+            OneDriveExplorerBlankMenu = new ContextMenuStrip(components);
             新建文件夹ToolStripMenuItem1 = new ToolStripMenuItem();
-            toolStripMenuItem1 = new ToolStripMenuItem();
+            上传文件ToolStripMenuItem1 = new ToolStripMenuItem();
             Search = new TabPage();
             SearchTextbox = new TextBox();
             SearchButton = new Button();
@@ -296,7 +296,7 @@ namespace AlsaLix.Forms
                 Item(图标ToolStripMenuItem, "图标", 图标ToolStripMenuItem_Click),
                 Item(列表ToolStripMenuItem, "列表", 列表ToolStripMenuItem_Click)
             });
-            ExplorerMenu_2.Items.AddRange(new ToolStripItem[]
+            ExplorerBlankMenu.Items.AddRange(new ToolStripItem[]
             {
                 Item(上传ToolStripMenuItem, "上传", 上传ToolStripMenuItem_Click),
                 Item(创建文件夹ToolStripMenuItem, "创建文件夹", 创建文件夹ToolStripMenuItem_Click),
@@ -309,8 +309,8 @@ namespace AlsaLix.Forms
             CloudTabs.Dock = DockStyle.Fill;
             CloudTab.Controls.Add(CloudTabs);
             Page(tabPage1, CloudTabs, "文件");
-            AddButton(BackButton_2, tabPage1, "返回上级", 6, BackButton_2_Click);
-            AddButton(UpdateFileListButton_2, tabPage1, "刷新", 102, UpdateFileListButton_2_Click);
+            AddButton(CloudBackButton, tabPage1, "返回上级", 6, CloudBackButton_Click);
+            AddButton(CloudUpdateButton, tabPage1, "刷新", 102, CloudUpdateButton_Click);
             AddButton(CloudCreateFolderButton, tabPage1, "新建文件夹", 198, CloudCreateFolderButton_Click);
             Place(label2, tabPage1, "路径:", 300, 12, 40, 20);
             Place(CloudPathComboBox, tabPage1, "/", 340, 9, 400, 25).KeyPress += PathComboBox_KeyPress;
@@ -336,7 +336,7 @@ namespace AlsaLix.Forms
                 Item(分享ToolStripMenuItem, "分享", null),
                 Item(文件广场ToolStripMenuItem, "分享到文件广场", 文件广场ToolStripMenuItem_Click)
             });
-            CloudExplorerMenu_2.Items.AddRange(new ToolStripItem[]
+            CloudExplorerBlankMenu.Items.AddRange(new ToolStripItem[]
             {
                 Item(上传文件ToolStripMenuItem, "上传文件", 上传文件ToolStripMenuItem_Click),
                 Item(新建文件夹ToolStripMenuItem, "新建文件夹", 新建文件夹ToolStripMenuItem_Click),
@@ -375,10 +375,10 @@ namespace AlsaLix.Forms
                 Item(下载ToolStripMenuItem3, "下载", 下载ToolStripMenuItem3_Click),
                 Item(删除ToolStripMenuItem4, "删除", 删除ToolStripMenuItem4_Click)
             });
-            OneDriveExplorerMenu_2.Items.AddRange(new ToolStripItem[]
+            OneDriveExplorerBlankMenu.Items.AddRange(new ToolStripItem[]
             {
                 Item(新建文件夹ToolStripMenuItem1, "新建文件夹", 新建文件夹ToolStripMenuItem1_Click),
-                Item(toolStripMenuItem1, "上传文件", toolStripMenuItem1_Click)
+                Item(上传文件ToolStripMenuItem1, "上传文件", 上传文件ToolStripMenuItem1_Click)
             });
 
             // 搜索

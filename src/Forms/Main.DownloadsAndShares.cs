@@ -266,7 +266,7 @@ namespace AlsaLix.Forms
             TaskTimer.Stop();
             // Tasks are found again by path because removing one may renumber the ids of the
             // others.
-            foreach (var i in GetSelectedTasks_Path())
+            foreach (var i in GetSelectedTaskPaths())
             {
                 await DownloadTaskManager.Manager.RemoveTask(DownloadTaskManager.Manager.GetTaskIdByPath(i), delete);
             }
@@ -481,7 +481,7 @@ namespace AlsaLix.Forms
         private async void 取消分享ToolStripMenuItem_Click(object sender, EventArgs e)
         {
             _cmd.ShowOpaqueLayer(MainPanel, 128, true);
-            foreach (var i in GetCloudShareSeleteds())
+            foreach (var i in GetSelectedCloudShares())
             {
                 await i.Remove();
             }
@@ -493,7 +493,7 @@ namespace AlsaLix.Forms
         private void CloudShareListMenu_Opening(object sender, System.ComponentModel.CancelEventArgs e)
         {
             // The menu opens only when the selection getter returns something other than null.
-            if (GetCloudShareSeleteds() == null)
+            if (GetSelectedCloudShares() == null)
                 e.Cancel = true;
         }
 
@@ -511,12 +511,12 @@ namespace AlsaLix.Forms
 
         private void 复制链接ToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            Clipboard.SetText(GetCloudShareSeleteds().First().Link);
+            Clipboard.SetText(GetSelectedCloudShares().First().Link);
         }
 
         private void 复制链接与密码ToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            var s = GetCloudShareSeleteds().First();
+            var s = GetSelectedCloudShares().First();
             if (string.IsNullOrEmpty(s.Pass))
             {
                 // Without a password only the link is copied.

@@ -192,7 +192,7 @@ namespace AlsaLix.Forms
                         }
                     }.Start();
                 }
-                else if (file.FileSize <= 1024 * 1024 * 10 && file.Suffix.IsTextSuffx() && Program.Windows)
+                else if (file.FileSize <= 1024 * 1024 * 10 && file.Suffix.IsTextSuffix() && Program.Windows)
                 {
                     _cmd.ShowOpaqueLayer(MainPanel, 125, true);
                     var links = await MainUser.FileLinks(new List<BaiduNetDiskFile> { file });
@@ -398,7 +398,7 @@ namespace AlsaLix.Forms
             return result;
         }
 
-        private List<CloudShare> GetCloudShareSeleteds()
+        private List<CloudShare> GetSelectedCloudShares()
         {
             if (CloudShareList.SelectedIndices.Count == 0)
             {
@@ -443,7 +443,7 @@ namespace AlsaLix.Forms
             }
             return l.ToArray();
         }
-        private IEnumerable<string> GetSelectedTasks_Path()
+        private IEnumerable<string> GetSelectedTaskPaths()
         {
             if (DownloadListView.SelectedIndices.Count == 0)
             {
@@ -534,7 +534,7 @@ namespace AlsaLix.Forms
             _cmd.HideOpaqueLayer();
         }
 
-        private async void BackButton_2_Click(object sender, EventArgs e)
+        private async void CloudBackButton_Click(object sender, EventArgs e)
         {
             if (_cloudSuperPath == null)
             {

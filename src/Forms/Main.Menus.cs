@@ -68,7 +68,7 @@ namespace AlsaLix.Forms
             {
                 if (GetCloudSelectedFiles() == null)
                 {
-                    CloudExplorerMenu_2.Show(CloudFileExplorer, new Point(e.X, e.Y));
+                    CloudExplorerBlankMenu.Show(CloudFileExplorer, new Point(e.X, e.Y));
                     return;
                 }
                 CloudExplorerMenu.Show(CloudFileExplorer, new Point(e.X, e.Y));
@@ -81,7 +81,7 @@ namespace AlsaLix.Forms
             {
                 if (GetSelectedFiles() == null)
                 {
-                    ExplorerMenu_2.Show(FileExplorer, new Point(e.X, e.Y));
+                    ExplorerBlankMenu.Show(FileExplorer, new Point(e.X, e.Y));
                     return;
                 }
                 ExplorerMenu.Show(FileExplorer, new Point(e.X, e.Y));
@@ -94,7 +94,7 @@ namespace AlsaLix.Forms
             {
                 if (GetOneDriveSelectedFiles() == null)
                 {
-                    OneDriveExplorerMenu_2.Show(OneDriveFileExplorer, new Point(e.X, e.Y));
+                    OneDriveExplorerBlankMenu.Show(OneDriveFileExplorer, new Point(e.X, e.Y));
                     return;
                 }
                 OneDriveExplorerMenu.Show(OneDriveFileExplorer, new Point(e.X, e.Y));
@@ -120,7 +120,7 @@ namespace AlsaLix.Forms
             new CloudUploadForm(MainUser, dialog.FileNames, CloudPathComboBox.Text).ShowDialog();
         }
 
-        private void toolStripMenuItem1_Click(object sender, EventArgs e)
+        private void 上传文件ToolStripMenuItem1_Click(object sender, EventArgs e)
         {
             var dialog = new OpenFileDialog
             {

@@ -180,9 +180,9 @@ namespace AlsaLix.Forms
         private DoubleBufferListView CloudFileExplorer;
         private TabControl CloudTabs;
         private TabPage tabPage1;
-        private Button BackButton_2;
+        private Button CloudBackButton;
         private TabPage tabPage2;
-        private Button UpdateFileListButton_2;
+        private Button CloudUpdateButton;
         private Button CloudCreateFolderButton;
         private ComboBox CloudPathComboBox;
         private Label label2;
@@ -202,7 +202,7 @@ namespace AlsaLix.Forms
         private ToolStripMenuItem 复制链接与密码ToolStripMenuItem;
         private ToolStripMenuItem 取消分享ToolStripMenuItem;
         private Button UpdateShareButton;
-        private ContextMenuStrip CloudExplorerMenu_2;
+        private ContextMenuStrip CloudExplorerBlankMenu;
         private ToolStripMenuItem 上传文件ToolStripMenuItem;
         private ToolStripMenuItem 新建文件夹ToolStripMenuItem;
         private ToolStripMenuItem 删除ToolStripMenuItem2;
@@ -241,7 +241,7 @@ namespace AlsaLix.Forms
         private ColumnHeader columnHeader9;
         private ColumnHeader columnHeader10;
         private Label label6;
-        private ContextMenuStrip ExplorerMenu_2;
+        private ContextMenuStrip ExplorerBlankMenu;
         private ToolStripMenuItem 上传ToolStripMenuItem;
         private ContextMenuStrip UploadMenu;
         private ToolStripMenuItem 暂停ToolStripMenuItem1;
@@ -299,10 +299,10 @@ namespace AlsaLix.Forms
         private Button OneDriveSelectUserButton;
         private ContextMenuStrip OneDriveExplorerMenu;
         private ToolStripMenuItem 下载ToolStripMenuItem3;
-        private ContextMenuStrip OneDriveExplorerMenu_2;
+        private ContextMenuStrip OneDriveExplorerBlankMenu;
         private ToolStripMenuItem 新建文件夹ToolStripMenuItem1;
         private ToolStripMenuItem 删除ToolStripMenuItem4;
-        private ToolStripMenuItem toolStripMenuItem1;
+        private ToolStripMenuItem 上传文件ToolStripMenuItem1;
         private TabPage OfflinePage;
         private DoubleBufferListView CloudOfflineDownloadTaskListView;
         private ColumnHeader columnHeader20;
@@ -437,17 +437,17 @@ namespace AlsaLix.Forms
             {
                 MessageBox.Show(Resources.user_not_found);
                 LogHelper.Info("User not found, show BaiduLogin form");
-                var user_login = new WebLogin("http://pan.baidu.com", "pan.baidu.com/disk/home");
-                user_login.ShowDialog();
+                var login = new WebLogin("http://pan.baidu.com", "pan.baidu.com/disk/home");
+                login.ShowDialog();
                 //登陆失败
-                if (!user_login.Sucess)
+                if (!login.Success)
                 {
                     LogHelper.Info("Login baidu user Fail");
                     MessageBox.Show(Resources.login_fail);
                     Close();
                     return;
                 }
-                var msg = await Program.User.BindingBaiduUser(user_login.UserCookies);
+                var msg = await Program.User.BindingBaiduUser(login.UserCookies);
                 // BindingBaiduUser returns an empty string on success. Any other text is shown as
                 // the failure reason; loading continues with a fresh user list if it holds a user.
                 if (msg != string.Empty)
@@ -553,7 +553,7 @@ namespace AlsaLix.Forms
         /// </summary>
         /// <param name="sender">Object</param>
         /// <param name="e">EventArgs</param>
-        private async void UpdateFileListButton_2_Click(object sender, EventArgs e)
+        private async void CloudUpdateButton_Click(object sender, EventArgs e)
         {
             //加载遮罩
             _cmd.ShowOpaqueLayer(MainPanel, 125, true);

@@ -60,7 +60,7 @@ namespace AlsaLix.Forms
             DefaultConfig.AutoClearCache = AutoClearCacheCheckBox.Checked;
             DefaultConfig.UserOldProgramme = UserOldProgrammeCheckBox.Checked;
             DefaultConfig.ListenClipboard = ListenClipboardCheckBox.Checked;
-            DefaultConfig.SaveToDefualt();
+            DefaultConfig.SaveToDefault();
             Close();
         }
 

@@ -20,20 +20,20 @@ namespace AlsaLix.Forms
             Browser.Navigate(url);
         }
 
-        public bool Sucess { get; private set; }
+        public bool Success { get; private set; }
 
-        public string SucessUrl { get; private set; }
+        public string SuccessUrl { get; private set; }
 
         public Cookies UserCookies { get; private set; }
 
         private void Browser_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
         {
-            if (Sucess || !Browser.Url.ToString().Contains(_successPart))
+            if (Success || !Browser.Url.ToString().Contains(_successPart))
             {
                 return;
             }
-            Sucess = true;
-            SucessUrl = Browser.Url.ToString();
+            Success = true;
+            SuccessUrl = Browser.Url.ToString();
             UserCookies = new Cookies(Browser.Document?.Cookie);
             Close();
         }

@@ -32,7 +32,7 @@ namespace AlsaLix.NetWork
         /// </summary>
         private readonly Dictionary<HttpDownload, int> _autoRestart = new Dictionary<HttpDownload, int>();
 
-        private bool _antoManager = true;
+        private bool _autoManager = true;
 
         private DownloadTaskManager()
         {
@@ -47,24 +47,24 @@ namespace AlsaLix.NetWork
 
         public bool AutoManager
         {
-            get { return _antoManager; }
+            get { return _autoManager; }
             set
             {
                 if (value)
                 {
-                    if (!_antoManager)
+                    if (!_autoManager)
                     {
                         _managerTimer.Start();
                     }
                 }
                 else
                 {
-                    if (_antoManager)
+                    if (_autoManager)
                     {
                         _managerTimer.Stop();
                     }
                 }
-                _antoManager = value;
+                _autoManager = value;
             }
         }
 
@@ -207,7 +207,7 @@ namespace AlsaLix.NetWork
                     return;
                 }
                 d.FileState = args.NewState;
-                Config.DefaultConfig.SaveToDefualt();
+                Config.DefaultConfig.SaveToDefault();
             }
         }
 
@@ -281,7 +281,7 @@ namespace AlsaLix.NetWork
                 // Using Count as the key keeps ids dense only while removals renumber the list.
                 TaskList.Add(TaskList.Count, task);
                 Config.DefaultConfig.DownloadList.Add(downList);
-                Config.DefaultConfig.SaveToDefualt();
+                Config.DefaultConfig.SaveToDefault();
             }
         }
     
@@ -316,7 +316,7 @@ namespace AlsaLix.NetWork
                     FilePath = outPath,
                     FileState = sender.FileState
                 });
-                Config.DefaultConfig.SaveToDefualt();
+                Config.DefaultConfig.SaveToDefault();
             }
             if (!Program.Md5Flag)
             {
@@ -400,7 +400,7 @@ namespace AlsaLix.NetWork
                     TaskList.Add(TaskList.Count, p.Value);
                 }
                 Config.DefaultConfig.DownloadList.RemoveAll(v => v.FilePath == task.DownloadPath);
-                Config.DefaultConfig.SaveToDefualt();
+                Config.DefaultConfig.SaveToDefault();
             }
         }
     }

@@ -66,7 +66,7 @@ namespace AlsaLix.Storage
             return config;
         }
 
-        public void SaveToDefualt()
+        public void SaveToDefault()
         {
             lock (this)
             {

@@ -62,7 +62,7 @@ namespace AlsaLix.Tools
 
         public static bool IsThumbnailSuffix(this string suffix) => suffix.EqualsArray(ThumbnailSuffix);
 
-        public static bool IsTextSuffx(this string suffix) => suffix.EqualsArray(TextSuffix);
+        public static bool IsTextSuffix(this string suffix) => suffix.EqualsArray(TextSuffix);
 
         public static string GetIconImage(this string suffix)
         {
@@ -73,7 +73,7 @@ namespace AlsaLix.Tools
                 case "exe": case "msi": return "Exe.png";
                 case "ppt": case "pptx": return "PPT.png";
                 case "zip": case "rar": case "7z": case "gz": case "tar": return "Zip.png";
-                default: return suffix.IsTextSuffx() ? "TXT.png" : "File.png";
+                default: return suffix.IsTextSuffix() ? "TXT.png" : "File.png";
             }
         }
 

@@ -155,7 +155,7 @@ namespace AlsaLix.Tests
             {
                 Config.DefaultConfig.DownloadThreadNum = old;
                 Config.DefaultConfig.DownloadPath = oldPath;
-                Config.DefaultConfig.SaveToDefualt();
+                Config.DefaultConfig.SaveToDefault();
             }
         }
     }

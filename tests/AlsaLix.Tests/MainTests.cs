@@ -95,7 +95,7 @@ namespace AlsaLix.Tests
                 Ui.Until(() => Ui.Field<ComboBox>(Form, "CloudPathComboBox").Text == "/box" && files.Items.Count == 0);
                 Ui.Call(Form, "粘贴ToolStripMenuItem_Click");
                 Ui.Until(() => Ui.Texts(files).SequenceEqual(new[] {"welcome.txt"}));
-                Ui.Call(Form, "BackButton_2_Click");
+                Ui.Call(Form, "CloudBackButton_Click");
                 Ui.Until(() => Ui.Texts(files).Contains("box") && Ui.Texts(files).Contains("welcome.txt"));
             });
         }

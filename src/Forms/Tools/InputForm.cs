@@ -10,7 +10,7 @@ namespace AlsaLix.Forms.Tools
     public class InputForm : Form
     {
         private string _message;
-        private string _deMessage;
+        private string _defaultMessage;
         private string _title;
 
         private System.ComponentModel.IContainer components;
@@ -18,11 +18,11 @@ namespace AlsaLix.Forms.Tools
         private TextBox Textbox;
         private Button button1;
 
-        public InputForm(string message, string title, string deMessage)
+        public InputForm(string message, string title, string defaultMessage)
         {
             InitializeComponent();
             _message = message;
-            _deMessage = deMessage;
+            _defaultMessage = defaultMessage;
             _title = title;
         }
 
@@ -38,7 +38,7 @@ namespace AlsaLix.Forms.Tools
         private void InputForm_Load(object sender, EventArgs e)
         {
             this.Text = _title;
-            Textbox.Text = _deMessage;
+            Textbox.Text = _defaultMessage;
             // Preselect the prefilled text so typing replaces it.
             Textbox.SelectAll();
             MessageLabel.Text = _message;

@@ -50,16 +50,16 @@ namespace AlsaLix.Forms.Tools
         {
             var login = new WebLogin("https://login.microsoftonline.com/common/oauth2/v2.0/authorize?client_id=YOUR_CLIENT_ID&scope=Files.ReadWrite.All User.Read Mail.Read offline_access&response_type=code&state=12345&redirect_uri=https://login.microsoftonline.com/common/oauth2/nativeclient", "/common/oauth2/nativeclient");
             login.ShowDialog();
-            if (!login.Sucess)
+            if (!login.Success)
             {
                 MessageBox.Show("登陆失败");
                 return;
             }
-            var url = new Uri(login.SucessUrl);
+            var url = new Uri(login.SuccessUrl);
             // The authorization code comes back in the query of the URL the sign-in page ended on;
             // a non-empty result is treated as the failure message.
             var result = await Program.User.BindingOneDriveUser(url.Query.GetQueryString()["code"]);
-            if (!login.SucessUrl.Contains("code") || !string.IsNullOrEmpty(result))
+            if (!login.SuccessUrl.Contains("code") || !string.IsNullOrEmpty(result))
             {
                 MessageBox.Show("绑定失败: " + result);
                 LogHelper.Info("Debug: OneDrive binding failed");

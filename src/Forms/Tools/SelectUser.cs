@@ -37,7 +37,7 @@ namespace AlsaLix.Forms.Tools
         {
             var login = new WebLogin("http://pan.baidu.com", "pan.baidu.com/disk/home");
             login.ShowDialog();
-            if (!login.Sucess)
+            if (!login.Success)
             {
                 MessageBox.Show("登陆失败");
                 return;

@@ -11,14 +11,14 @@ namespace AlsaLix.NetWork.Server
     class HttpServer
     {
         private readonly HttpListener _listener;
-        private readonly string _prefixe;
+        private readonly string _prefix;
 
         private readonly List<IHandle> _handles = new List<IHandle>();
         public event WebDownload WebDownloadEvent;
 
-        internal HttpServer(string prefixe)
+        internal HttpServer(string prefix)
         {
-            _prefixe = prefixe;
+            _prefix = prefix;
             try
             {
                 _listener = new HttpListener
@@ -36,11 +36,11 @@ namespace AlsaLix.NetWork.Server
         {
             try
             {
-                _listener.Prefixes.Add(_prefixe);
+                _listener.Prefixes.Add(_prefix);
                 _listener.Start();
                 Thread task = new Thread(() =>
                 {
-                    LogHelper.Info($"Listen host: {_prefixe}");
+                    LogHelper.Info($"Listen host: {_prefix}");
                     while (true)
                     {
                         HttpListenerContext ctx = null;
@@ -54,7 +54,7 @@ namespace AlsaLix.NetWork.Server
                                 continue;
                             }
 
-                            var handle = _handles.FirstOrDefault(v => v.Method.EqualsIgnoreCase(GetMethod(ctx.Request.Url.ToString(), _prefixe.ReplaceHttpHead().Replace("/", ""))));
+                            var handle = _handles.FirstOrDefault(v => v.Method.EqualsIgnoreCase(GetMethod(ctx.Request.Url.ToString(), _prefix.ReplaceHttpHead().Replace("/", ""))));
                             if (handle == null)
                             {
                                 LogHelper.Error("Handle requst error: handle not found");

@@ -58,7 +58,7 @@ namespace AlsaLix.NetWork.UploadCore
                 var p = TaskList.FirstOrDefault(v => v.Value == task);
                 if (p.Value == null) return;
                 Config.DefaultConfig.UploadList[p.Key] = new UploadItem { Type = task.Type, State = task.State, Info = JObject.FromObject(info) };
-                Config.DefaultConfig.SaveToDefualt();
+                Config.DefaultConfig.SaveToDefault();
             }
         }
 
@@ -127,7 +127,7 @@ namespace AlsaLix.NetWork.UploadCore
                     TaskList.Add(TaskList.Count, task);
                 }
                 Config.DefaultConfig.UploadList.RemoveAt(id);
-                Config.DefaultConfig.SaveToDefualt();
+                Config.DefaultConfig.SaveToDefault();
             }
         }
 

@@ -14,7 +14,7 @@ namespace AlsaLix.NetWork.Server.Handles
 
         public static VideoProxy Proxy { get; } = new VideoProxy();
 
-        private List<IVideoProxy> _proxys = new List<IVideoProxy>();
+        private List<IVideoProxy> _proxies = new List<IVideoProxy>();
         // 本地视频播放
         private VideoProxy()
         {
@@ -23,7 +23,7 @@ namespace AlsaLix.NetWork.Server.Handles
 
         public void Handle(HttpListenerContext ctx, PostParameter post)
         {
-            var proxy = _proxys.FirstOrDefault(v => v.Key == ctx.Request.QueryString["key"]);
+            var proxy = _proxies.FirstOrDefault(v => v.Key == ctx.Request.QueryString["key"]);
             if (proxy == null)
             {
                 ContextTools.Close(ctx, "error", 200, "application/json");
@@ -38,7 +38,7 @@ namespace AlsaLix.NetWork.Server.Handles
 
         public void AddProxy(IVideoProxy proxy)
         {
-            if (_proxys.All(v => v.Key != proxy.Key)) _proxys.Add(proxy);
+            if (_proxies.All(v => v.Key != proxy.Key)) _proxies.Add(proxy);
         }
     }
 
