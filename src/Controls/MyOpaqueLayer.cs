@@ -35,7 +35,7 @@ namespace AlsaLix.Controls
                 {
                     Name = "pictureBox_Loading",
                     BackColor = Color.White,
-                    Image = AlsaLix.Properties.Resources.loading,
+                    Image = Resources.loading,
                     Size = new Size(48, 48),
                     SizeMode = PictureBoxSizeMode.StretchImage
                 };

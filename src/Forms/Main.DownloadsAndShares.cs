@@ -111,9 +111,9 @@ namespace AlsaLix.Forms
                     listViewItem.SubItems.Add(i.Value.FilePath);
                     // Upload columns: 0 key, 1 name, 2 path, 3 speed, 4 percent, 5 state. Name and
                     // path are set only when the row is created.
-                    listViewItem.SubItems.Add((i.Value.UploadSpeed.GetSizeMb() < 1
+                    listViewItem.SubItems.Add(i.Value.UploadSpeed.GetSizeMb() < 1
                         ? i.Value.UploadSpeed / 1024 + "K/s"
-                        : i.Value.UploadSpeed.GetSizeMb() + "M/s"));
+                        : i.Value.UploadSpeed.GetSizeMb() + "M/s");
                     listViewItem.SubItems.Add(i.Value.State == UploadStateEnum.Completed
                         ? "100%"
                         : i.Value.UploadPercentage / i.Value.FileSize * 100 + "%");
@@ -280,22 +280,21 @@ namespace AlsaLix.Forms
 
         private async void 刷新链接ToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            // This query is lazy: it is rerun every time t, and the queries built on it, are
+            // This query is lazy: it is rerun every time tasks, and the queries built on it, are
             // enumerated.
-            var t = GetSelectedTasks().Select(v => DownloadTaskManager.Manager.TaskList[v]);
+            var tasks = GetSelectedTasks().Select(v => DownloadTaskManager.Manager.TaskList[v]);
             // Links are refreshed only when every selected task has failed.
-            if (t.All(v => v.DownloadState == DownloadStateEnum.Faulted))
+            if (tasks.All(v => v.DownloadState == DownloadStateEnum.Faulted))
             {
                 var baiduTasks =
-                    t.Where(v => v.Data.ContainsKey("From") && v.Data["From"].EqualsIgnoreCase("BaiduNetDisk"));
+                    tasks.Where(v => v.Data.ContainsKey("From") && v.Data["From"].EqualsIgnoreCase("BaiduNetDisk"));
                 var squareTasks =
-                    t.Where(
+                    tasks.Where(
                         v =>
                             v.Data.ContainsKey("From") && v.Data["From"].EqualsIgnoreCase("Square") &&
                             v.Data.ContainsKey("Md5"));
                 var files =
                     baiduTasks.Select(v => JsonConvert.DeserializeObject<BaiduNetDiskFile>(v.Data["NetDiskFile"]));
-                var fileses = files.ToList();
 
                 // Tasks with identical file names are refused, because the returned links are
                 // matched back to tasks by file name.
@@ -308,7 +307,7 @@ namespace AlsaLix.Forms
                 _cmd.ShowOpaqueLayer(MainPanel, 128, true);
                 // One call fetches links for all network-disk files. A null result stops here
                 // before any task is changed.
-                var result = await MainUser.FileLinks(fileses);
+                var result = await MainUser.FileLinks(files.ToList());
                 if (result == null)
                 {
                     MessageBox.Show(@"下载链接获取失败! 详情请查看日志" + Environment.NewLine + @"注：这很可能是非法文件造成的");
@@ -322,8 +321,8 @@ namespace AlsaLix.Forms
                     // "NetDiskFile".
                     var taskNeedChange =
                         baiduTasks.FirstOrDefault(
-                            t1 =>
-                                t1.Data["NetDiskFile"].EqualsIgnoreCase(
+                            task =>
+                                task.Data["NetDiskFile"].EqualsIgnoreCase(
                                     files.FirstOrDefault(v => v.FileName == link.Key).ToString()));
                     taskNeedChange.Info.DownloadUrl = link.Value;
                     taskNeedChange.Url = link.Value;
@@ -350,7 +349,7 @@ namespace AlsaLix.Forms
                     squareTask.Info.Save(squareTask.DownloadPath + ".downloading");
                     squareTask.DownloadState = DownloadStateEnum.Waiting;
                 }
-                 _cmd.HideOpaqueLayer();
+                _cmd.HideOpaqueLayer();
             }
             else
             {
@@ -360,14 +359,14 @@ namespace AlsaLix.Forms
 
         private void 打开下载目录ToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            var t = GetSelectedTasks().Select(v => DownloadTaskManager.Manager.TaskList[v]);
+            var tasks = GetSelectedTasks().Select(v => DownloadTaskManager.Manager.TaskList[v]);
             // Open-folder and cloud upload act only on completed tasks.
-            if (t.Any(v=>v.DownloadState != DownloadStateEnum.Completed))
+            if (tasks.Any(v=>v.DownloadState != DownloadStateEnum.Completed))
             {
                 MessageBox.Show(@"包含未完成任务");
                 return;
             }
-            foreach (var i in t)
+            foreach (var i in tasks)
             {
                 OpenFolderAndSelectFile(i.DownloadPath);
             }
@@ -375,13 +374,13 @@ namespace AlsaLix.Forms
 
         private async void 上传到四酱云ToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            var t = GetSelectedTasks().Select(v => DownloadTaskManager.Manager.TaskList[v]);
-            if (t.Any(v=>v.DownloadState != DownloadStateEnum.Completed))
+            var tasks = GetSelectedTasks().Select(v => DownloadTaskManager.Manager.TaskList[v]);
+            if (tasks.Any(v=>v.DownloadState != DownloadStateEnum.Completed))
             {
                 MessageBox.Show(@"包含未完成任务");
                 return;
             }
-            foreach (var i in t)
+            foreach (var i in tasks)
             {
                 await CloudUpload(i.DownloadPath);
             }
@@ -409,9 +408,9 @@ namespace AlsaLix.Forms
             DownloadTaskManager.Manager.AutoManager = false;
             TaskTimer.Stop();
             // Paths are copied before removing anything because each removal changes TaskList.
-            var objects = DownloadTaskManager.Manager.TaskList.Select(v => v.Value.DownloadPath).ToArray();
+            var paths = DownloadTaskManager.Manager.TaskList.Select(v => v.Value.DownloadPath).ToArray();
             DownloadListView.Items.Clear();
-            foreach (var i in objects)
+            foreach (var i in paths)
             {
                 await DownloadTaskManager.Manager.RemoveTask(DownloadTaskManager.Manager.GetTaskIdByPath(i), false);
             }

@@ -527,7 +527,7 @@ namespace AlsaLix.Forms
             // The parent listing is loaded first and the path fields are moved up only afterwards;
             // the new parent comes from the folder just returned to, so each click climbs one
             // level until the parent is null.
-            RefreshItemToGui((await _superPath.GetChildrenAsync()));
+            RefreshItemToGui(await _superPath.GetChildrenAsync());
             _path = _superPath;
             PathComboBox.Text = _path.Path;
             _superPath = _superPath.GetSuperFile();
@@ -543,7 +543,7 @@ namespace AlsaLix.Forms
             _cmd.ShowOpaqueLayer(MainPanel, 125, true);
             // Same order as the Baidu back button: load the parent listing, then shift the current
             // and parent paths up one level.
-            RefreshItemToGui((await _cloudSuperPath.GetChildrenAsync()));
+            RefreshItemToGui(await _cloudSuperPath.GetChildrenAsync());
             _cloudPath = _cloudSuperPath;
             CloudPathComboBox.Text = _cloudPath.Path;
             _cloudSuperPath = _cloudSuperPath.GetSuperFile();
@@ -559,7 +559,7 @@ namespace AlsaLix.Forms
             _cmd.ShowOpaqueLayer(MainPanel, 125, true);
             // Same order as the other back buttons: load the parent listing, then shift the
             // current and parent paths up one level.
-            RefreshItemToGui((await _oneDriveSuperPath.GetChildrenAsync()));
+            RefreshItemToGui(await _oneDriveSuperPath.GetChildrenAsync());
             _oneDrivePath = _oneDriveSuperPath;
             OneDrivePathComboBox.Text = _oneDrivePath.Path;
             _oneDriveSuperPath = _oneDriveSuperPath.GetSuperFile();

@@ -276,7 +276,7 @@ namespace AlsaLix.Forms
                 return;
             }
             _cmd.ShowOpaqueLayer(MainPanel, 125, true);
-            var num = 0;
+            var succeeded = 0;
             foreach (var file in selected)
             {
                 // The file's single stored Md5 is passed for both hash arguments. An empty result
@@ -284,11 +284,11 @@ namespace AlsaLix.Forms
                 if (string.IsNullOrEmpty(await Program.User.UploadFile("/" + file.FileName, file.FileSize, file.Md5,
                     file.Md5, false, false)))
                 {
-                    num++;
+                    succeeded++;
                 }
             }
             // The failure count is derived as the selection size minus the successes.
-            MessageBox.Show(string.Format("尝试转移结束 成功 [{0}] 个, 失败 [{1}] 个", num, selected.Count - num));
+            MessageBox.Show(string.Format("尝试转移结束 成功 [{0}] 个, 失败 [{1}] 个", succeeded, selected.Count - succeeded));
             _cmd.HideOpaqueLayer();
         }
 
@@ -316,13 +316,12 @@ namespace AlsaLix.Forms
 
         private async void CloudFileExplorer_KeyDown(object sender, KeyEventArgs e)
         {
-            // Key values 67 and 86 are C and V, so this handles Ctrl+C and Ctrl+V inside the cloud
-            // explorer.
-            if (e.Control && e.KeyValue == 67)
+            // Ctrl+C and Ctrl+V inside the cloud explorer.
+            if (e.Control && e.KeyCode == Keys.C)
             {
                 CloudCopy();
             }
-            if (e.Control && e.KeyValue == 86)
+            if (e.Control && e.KeyCode == Keys.V)
             {
                 // Paste does nothing until something has been copied.
                 if (_cloudCopyFiles == null)

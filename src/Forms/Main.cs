@@ -70,7 +70,7 @@ namespace AlsaLix.Forms
         private List<CloudFile> _guiCloudFiles;
 
         /// <summary>
-        /// OneDive文件列表
+        /// OneDrive文件列表
         /// </summary>
         private List<OneDriveFile> _guiOneDriveFiles;
 
@@ -124,10 +124,10 @@ namespace AlsaLix.Forms
         /// </summary>
         private CloudFile _cloudSuperPath;
 
-        /// <summary> OneDive当前路径 </summary>
+        /// <summary> OneDrive当前路径 </summary>
         private OneDriveFile _oneDrivePath;
 
-        /// <summary> OneDive父级目录 </summary>
+        /// <summary> OneDrive父级目录 </summary>
         private OneDriveFile _oneDriveSuperPath;
 
         /// <summary> 当前分享链接 </summary>
@@ -431,9 +431,9 @@ namespace AlsaLix.Forms
             }
 
             //获取关联的百度用户
-            var user = await Program.User.GetBaiduUserList();
+            var users = await Program.User.GetBaiduUserList();
             //没有百度用户
-            if (user.Count == 0)
+            if (users.Count == 0)
             {
                 MessageBox.Show(Resources.user_not_found);
                 LogHelper.Info("User not found, show BaiduLogin form");
@@ -454,15 +454,15 @@ namespace AlsaLix.Forms
                 {
                     MessageBox.Show(@"登陆失败: " + msg);
                 }
-                user = await Program.User.GetBaiduUserList();
-                if (user.Count == 0)
+                users = await Program.User.GetBaiduUserList();
+                if (users.Count == 0)
                 {
                     Close();
                     return;
                 }
             }
             //选择第一个用户为主用户
-            MainUser = user.First();
+            MainUser = users.First();
             //读取根目录文件信息
             var guiFiles = await MainUser.GetRootFiles();
             // A null root listing means the session could not list files. The user list is
@@ -500,12 +500,12 @@ namespace AlsaLix.Forms
             }
 
             //获取OneDrive用户
-            var oneUser = await Program.User.GetOneDriveUserList();
+            var oneDriveUsers = await Program.User.GetOneDriveUserList();
             // OneDrive is optional. With no bound user, MainOneDriveUser stays null, and
             // OneDriveUpdateButton_Click checks for that before listing.
-            if (oneUser.Count != 0)
+            if (oneDriveUsers.Count != 0)
             {
-                MainOneDriveUser = oneUser.First();
+                MainOneDriveUser = oneDriveUsers.First();
                 RefreshItemToGui(await MainOneDriveUser.GetRootFiles());
             }
 
@@ -665,17 +665,17 @@ namespace AlsaLix.Forms
             // Replacing _guiFiles is what signals a running thumbnail thread to stop.
             _guiFiles = files;
             //清除资源
-            var key = new string[IconList.Images.Keys.Count];
-            IconList.Images.Keys.CopyTo(key, 0);
+            var keys = new string[IconList.Images.Keys.Count];
+            IconList.Images.Keys.CopyTo(keys, 0);
             //去除非图标资源
-            foreach (var i in key.Where(i => !i.IsIconName()))
+            foreach (var i in keys.Where(i => !i.IsIconName()))
             {
                 IconList.Images.RemoveByKey(i);
             }
             //读取文件列表
             FileExplorer.BeginUpdate();
             FileExplorer.Items.Clear();
-            var temp = FileExplorer.View;
+            var view = FileExplorer.View;
             FileExplorer.View = View.LargeIcon;
             files.ForEach(v =>
             {
@@ -694,7 +694,7 @@ namespace AlsaLix.Forms
                 // always use "Folder.png", and other files use the icon mapped from their suffix.
                 FileExplorer.Items[FileExplorer.Items.Count - 1].ImageKey = v.Dir ? "Folder.png" : v.Suffix.GetIconImage();
             });
-            FileExplorer.View = temp;
+            FileExplorer.View = view;
             //刷新真实图标
             RefreshImageToBaiduNetDiskGui();
             FileExplorer.EndUpdate();

@@ -148,9 +148,9 @@ namespace AlsaLix.NetWork
             }
             if (args.NewState == DownloadStateEnum.Paused)
             {
-                var p = (HttpDownload) sender;
+                var task = (HttpDownload) sender;
                 // Pausing writes the progress to the resume file that ReloadTask reads.
-                p.Info.Save(p.DownloadPath + ".downloading");
+                task.Info.Save(task.DownloadPath + ".downloading");
             }
         }
 
@@ -181,7 +181,7 @@ namespace AlsaLix.NetWork
                     }
                     else
                     {
-                        TaskList.Add(TaskList.Count, HttpDownload.GetTaskByInfo(JsonConvert.DeserializeObject<DownloadInfo>((File.ReadAllText($@"{down.FilePath}.downloading")))));
+                        TaskList.Add(TaskList.Count, HttpDownload.GetTaskByInfo(JsonConvert.DeserializeObject<DownloadInfo>(File.ReadAllText($@"{down.FilePath}.downloading"))));
                     }
                 }
             }
@@ -267,7 +267,7 @@ namespace AlsaLix.NetWork
         /// </summary>
         public void CreateTask(DownloadInfo info)
         {
-            var downList = new DownloadItem
+            var downloadItem = new DownloadItem
             {
                 FilePath = info.DownloadPath
             };
@@ -280,7 +280,7 @@ namespace AlsaLix.NetWork
             {
                 // Using Count as the key keeps ids dense only while removals renumber the list.
                 TaskList.Add(TaskList.Count, task);
-                Config.DefaultConfig.DownloadList.Add(downList);
+                Config.DefaultConfig.DownloadList.Add(downloadItem);
                 Config.DefaultConfig.SaveToDefault();
             }
         }
@@ -329,7 +329,7 @@ namespace AlsaLix.NetWork
             LogHelper.Info($"Checking task: {outPath}");
             // The service gets the full-file hash and a second hash taken with 262144 as an
             // argument, along with the cloud-drive file name.
-            var req = JObject.Parse(new HttpClient().Post($"http://api.filecheck.example/checkFile?ver=2&token={Program.User.Token}",
+            var response = JObject.Parse(new HttpClient().Post($"http://api.filecheck.example/checkFile?ver=2&token={Program.User.Token}",
                 new Dictionary<string, string>
                 {
                     ["tMd5"] = FileTools.GetMd5HashFromFile(outPath).Result,
@@ -337,8 +337,8 @@ namespace AlsaLix.NetWork
                     ["NetDiskFile"] = sender.Data["NetDiskFile"].UrlEncode()
                 }));
             // A negative errno means no verdict; zero or above is cast directly to the file state.
-            if (req.Value<int>("errno") < 0) return FileStateEnum.Unknown;
-            return (FileStateEnum) req.Value<int>("errno");
+            if (response.Value<int>("errno") < 0) return FileStateEnum.Unknown;
+            return (FileStateEnum) response.Value<int>("errno");
         }
 
         public int GetTaskIdByPath(string path)

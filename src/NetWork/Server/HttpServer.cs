@@ -38,7 +38,7 @@ namespace AlsaLix.NetWork.Server
             {
                 _listener.Prefixes.Add(_prefix);
                 _listener.Start();
-                Thread task = new Thread(() =>
+                Thread thread = new Thread(() =>
                 {
                     LogHelper.Info($"Listen host: {_prefix}");
                     while (true)
@@ -91,8 +91,8 @@ namespace AlsaLix.NetWork.Server
 // ReSharper disable once FunctionNeverReturns
                 })
                 { IsBackground = true };
-                task.SetApartmentState(ApartmentState.STA);
-                task.Start();
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.Start();
             }
             catch (Exception e)
             {
@@ -100,12 +100,12 @@ namespace AlsaLix.NetWork.Server
             }
         }
 
-        private string GetMethod(string url, string responseUrl)
+        private string GetMethod(string url, string host)
         {
             if (!url.Contains("?")) return url.Split('/').Last();
-            var m = url.GetMatch("//", "\\?").Split('/').ToList();
-            m.RemoveAll(v => v.EqualsIgnoreCase(responseUrl));
-            return string.Join("/", m);
+            var parts = url.GetMatch("//", "\\?").Split('/').ToList();
+            parts.RemoveAll(v => v.EqualsIgnoreCase(host));
+            return string.Join("/", parts);
         }
 
         public void AddHandle(IHandle handle)

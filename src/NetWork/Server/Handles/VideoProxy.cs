@@ -61,18 +61,18 @@ namespace AlsaLix.NetWork.Server.Handles
                 long start = 0, end = 0;
                 if (ctx.Request.Headers.AllKeys.Any(v => v.EqualsIgnoreCase("Range")))
                 {
-                    var t = ctx.Request.Headers.Get("Range").Split('=').Last();
-                    start = long.Parse(t.Split('-').First());
-                    var _end = t.Split('-').Last();
+                    var range = ctx.Request.Headers.Get("Range").Split('=').Last();
+                    start = long.Parse(range.Split('-').First());
+                    var rangeEnd = range.Split('-').Last();
 
-                    LogHelper.Info(t);
+                    LogHelper.Info(range);
 
-                    if (string.IsNullOrEmpty(_end))
+                    if (string.IsNullOrEmpty(rangeEnd))
                         req.AddRange(start);
                     else
                     {
-                        req.AddRange(start, long.Parse(_end));
-                        end = long.Parse(_end);
+                        req.AddRange(start, long.Parse(rangeEnd));
+                        end = long.Parse(rangeEnd);
                     }
 
                     ctx.Response.StatusCode = 206;
@@ -87,16 +87,16 @@ namespace AlsaLix.NetWork.Server.Handles
                     ctx.Response.Headers.Add("Content-Range", resp.Headers.Get("Content-Range"));
                     ctx.Response.Headers.Add("Accept-Ranges", "bytes");
 
-                    var sw = ctx.Response.OutputStream;
-                    var datas = new byte[1024];
-                    var b = stream.Read(datas, 0, datas.Length);
-                    while (b > 0)
+                    var output = ctx.Response.OutputStream;
+                    var buffer = new byte[1024];
+                    var read = stream.Read(buffer, 0, buffer.Length);
+                    while (read > 0)
                     {
-                        sw.Write(datas, 0, b);
-                        sw.Flush();
-                        b = stream.Read(datas, 0, datas.Length);
+                        output.Write(buffer, 0, read);
+                        output.Flush();
+                        read = stream.Read(buffer, 0, buffer.Length);
                     }
-                    sw.Close();
+                    output.Close();
                 }
                 ctx.Response.Close();
             }

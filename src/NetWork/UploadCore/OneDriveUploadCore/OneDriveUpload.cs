@@ -12,7 +12,7 @@ namespace AlsaLix.NetWork.UploadCore.OneDriveUploadCore
     /// </summary>
     internal class OneDriveUpload : UploadTask, IUpload
     {
-        private const long BlockSize = 5 * 1024 * 1024;
+        internal const long BlockSize = 5 * 1024 * 1024;
 
         public OneDriveUploadInfo Info { get; }
 

@@ -42,19 +42,18 @@ namespace AlsaLix.NetWork.UploadCore.OneDriveUploadCore
                 using (FileStream fs = new FileStream(Info.FilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     fs.Seek(Block.From, SeekOrigin.Begin);
-                    byte[] buffer = new byte[5 * 1024 * 1024];
+                    byte[] buffer = new byte[OneDriveUpload.BlockSize];
                     var read = fs.Read(buffer, 0, buffer.Length);
 
                     if (read < buffer.Length)
                     {
-                        byte[] nb = new byte[read];
-                        Array.Copy(buffer, nb, read);
-                        buffer = nb;
+                        byte[] part = new byte[read];
+                        Array.Copy(buffer, part, read);
+                        buffer = part;
                     }
 
                     _request.ContentLength = buffer.Length;
-                    var to = Block.To - 1;
-                    _request.Headers.Add("Content-Range", $"bytes {Block.From}-{to}/{Info.FileSize}");
+                    _request.Headers.Add("Content-Range", $"bytes {Block.From}-{Block.To - 1}/{Info.FileSize}");
                     _request.Method = "PUT";
 
                     using (var stream = _request.GetRequestStream())
