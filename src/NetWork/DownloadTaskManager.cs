@@ -131,8 +131,13 @@ namespace AlsaLix.NetWork
                         // Setting Waiting after saving lets a later tick start the task again.
                         k.Key.DownloadState = DownloadStateEnum.Waiting;
                     }
-                    Thread.Sleep(100);
                 }
+            }
+            // The pause after a restart check waits outside the lock, so the window's thread
+            // isn't held up by it.
+            if (Config.DefaultConfig.AutoRestart > 0)
+            {
+                Thread.Sleep(100);
             }
         }
 
